@@ -1,0 +1,7 @@
+using System.Xml.Serialization;
+using PelteTor.Common;
+using PelteTor.DataDef;
+
+namespace PelteTor
+{
+}
