@@ -1,4 +1,5 @@
 using System;
+using PelteTor.Modules;
 
 namespace PelteTor
 {

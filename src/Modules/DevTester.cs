@@ -21,16 +21,6 @@ using PelteTor.Service;
 namespace PelteTor.Modules
 {
     /// <summary>
-    /// Used by [输入信息]: Names and Values are set before ShowDialog, and on true the edited Values
-    /// are read back by position against Names.
-    /// </summary>
-    public interface IDevTesterInputForm
-    {
-        public bool ShowDialog();
-        List<string> Names { get; set; }
-        List<string> Values { get; set; }
-    }
-    /// <summary>
     /// Test bench module. Script steps reach the do* handlers through SetMtdValue. A single
     /// instance is handed out by GetInstance, though the constructor is public.
     /// </summary>
@@ -2161,19 +2151,19 @@ namespace PelteTor.Modules
                 if (p.name == peakName)
                 {
                     double pValue = AConvert.ToDouble(GetDataFromFormula(formula));
-                    if (paramName.Contains(DevTestData.PeakHeight))
+                    if (paramName.Contains(PelteTor.DevTestData.PeakHeight))
                     {
                         p.height = pValue;
                     }
-                    else if (paramName.Contains(DevTestData.PeakArea))
+                    else if (paramName.Contains(PelteTor.DevTestData.PeakArea))
                     {
                         p.area = pValue;
                     }
-                    else if (paramName.Contains(DevTestData.PeakTime))
+                    else if (paramName.Contains(PelteTor.DevTestData.PeakTime))
                     {
                         p.apexTime = pValue;
                     }
-                    else if (paramName.Contains(DevTestData.PeakConcentration))
+                    else if (paramName.Contains(PelteTor.DevTestData.PeakConcentration))
                     {
                         p.rawCon = pValue;
                     }
@@ -2590,15 +2580,15 @@ namespace PelteTor.Modules
                 {
                     continue;
                 }
-                if (compName.Contains(DevTestData.PeakHeight))
+                if (compName.Contains(PelteTor.DevTestData.PeakHeight))
                 {
                     val = iCalib.height;
                 }
-                else if (compName.Contains(DevTestData.PeakArea))
+                else if (compName.Contains(PelteTor.DevTestData.PeakArea))
                 {
                     val = iCalib.area;
                 }
-                else if (compName.Contains(DevTestData.PeakTime))
+                else if (compName.Contains(PelteTor.DevTestData.PeakTime))
                 {
                     val = iCalib.apexTime;
                 }
@@ -2658,19 +2648,19 @@ namespace PelteTor.Modules
                         if (p.name == peakName)
                         {
                             double val = 0;
-                            if (compName.Contains(DevTestData.PeakHeight))
+                            if (compName.Contains(PelteTor.DevTestData.PeakHeight))
                             {
                                 val = p.height;
                             }
-                            else if (compName.Contains(DevTestData.PeakArea))
+                            else if (compName.Contains(PelteTor.DevTestData.PeakArea))
                             {
                                 val = p.area;
                             }
-                            else if (compName.Contains(DevTestData.PeakTime))
+                            else if (compName.Contains(PelteTor.DevTestData.PeakTime))
                             {
                                 val = p.apexTime;
                             }
-                            else if (compName.Contains(DevTestData.PeakConcentration))
+                            else if (compName.Contains(PelteTor.DevTestData.PeakConcentration))
                             {
                                 val = p.rawCon;
                             }
@@ -2756,19 +2746,19 @@ namespace PelteTor.Modules
                     if (p.name == peakName)
                     {
                         double val = 0;
-                        if (compName.Contains(DevTestData.PeakHeight))
+                        if (compName.Contains(PelteTor.DevTestData.PeakHeight))
                         {
                             val = p.height;
                         }
-                        else if (compName.Contains(DevTestData.PeakArea))
+                        else if (compName.Contains(PelteTor.DevTestData.PeakArea))
                         {
                             val = p.area;
                         }
-                        else if (compName.Contains(DevTestData.PeakTime))
+                        else if (compName.Contains(PelteTor.DevTestData.PeakTime))
                         {
                             val = p.apexTime;
                         }
-                        else if (compName.Contains(DevTestData.PeakConcentration))
+                        else if (compName.Contains(PelteTor.DevTestData.PeakConcentration))
                         {
                             val = p.rawCon;
                         }
@@ -2831,23 +2821,23 @@ namespace PelteTor.Modules
                     if (p.name == peakName)
                     {
                         double val = 0;
-                        if (compName.Contains(DevTestData.PeakHeight))
+                        if (compName.Contains(PelteTor.DevTestData.PeakHeight))
                         {
                             val = p.height;
                         }
-                        else if (compName.Contains(DevTestData.PeakArea))
+                        else if (compName.Contains(PelteTor.DevTestData.PeakArea))
                         {
                             val = p.area;
                         }
-                        else if (compName.Contains(DevTestData.PeakTime))
+                        else if (compName.Contains(PelteTor.DevTestData.PeakTime))
                         {
                             val = p.apexTime;
                         }
-                        else if (compName.Contains(DevTestData.PeakConcentration))
+                        else if (compName.Contains(PelteTor.DevTestData.PeakConcentration))
                         {
                             val = p.rawCon;
                         }
-                        else if (compName.Contains(DevTestData.PeakR2))
+                        else if (compName.Contains(PelteTor.DevTestData.PeakR2))
                         {
                             val = peakRets.Curve.Find(c => c.Name == peakName).R2;
                         }
@@ -2910,19 +2900,19 @@ namespace PelteTor.Modules
                 {
                     if (p.name == peakName)
                     {
-                        if (compName.Contains(DevTestData.PeakHeight))
+                        if (compName.Contains(PelteTor.DevTestData.PeakHeight))
                         {
                             p.height = val;
                         }
-                        else if (compName.Contains(DevTestData.PeakArea))
+                        else if (compName.Contains(PelteTor.DevTestData.PeakArea))
                         {
                             p.area = val;
                         }
-                        else if (compName.Contains(DevTestData.PeakTime))
+                        else if (compName.Contains(PelteTor.DevTestData.PeakTime))
                         {
                             p.apexTime = val;
                         }
-                        else if (compName.Contains(DevTestData.PeakConcentration))
+                        else if (compName.Contains(PelteTor.DevTestData.PeakConcentration))
                         {
                             p.rawCon = val;
                         }
@@ -3232,19 +3222,19 @@ namespace PelteTor.Modules
                         if (p.name == peakName)
                         {
                             double val0 = 0;
-                            if (rsdDataType.Contains(DevTestData.PeakHeight))
+                            if (rsdDataType.Contains(PelteTor.DevTestData.PeakHeight))
                             {
                                 val0 = p.height;
                             }
-                            else if (rsdDataType.Contains(DevTestData.PeakArea))
+                            else if (rsdDataType.Contains(PelteTor.DevTestData.PeakArea))
                             {
                                 val0 = p.area;
                             }
-                            else if (rsdDataType.Contains(DevTestData.PeakTime))
+                            else if (rsdDataType.Contains(PelteTor.DevTestData.PeakTime))
                             {
                                 val0 = p.apexTime;
                             }
-                            else if (rsdDataType.Contains(DevTestData.PeakConcentration))
+                            else if (rsdDataType.Contains(PelteTor.DevTestData.PeakConcentration))
                             {
                                 val0 = p.rawCon;
                             }
