@@ -1,0 +1,234 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using MySqlConnector;
+using Newtonsoft.Json;
+using PelteTor.Common;
+using PelteTor.DataDef;
+using PelteTor.Modules;
+using Xunit;
+
+namespace PluginDeviceTester.Tests
+{
+    /// <summary>
+    /// The plug-in's jobs as the example host joins them, against the live databases.
+    /// </summary>
+    [Collection("plugin")]
+    public class StartTests
+    {
+        private readonly PluginFixture _f;
+
+        public StartTests(PluginFixture f)
+        {
+            _f = f;
+        }
+
+        public static object Sql(string db, string sql, params (string, object)[] args)
+        {
+            using (var conn = new MySqlConnection(db == "testdb" ? "server=127.0.0.1;user=mytest;password=mytest-pw;database=testdb" : "server=127.0.0.1;user=Print;password=print-pw;database=printdb"))
+            {
+                conn.Open();
+                var cmd = new MySqlCommand(sql, conn);
+                foreach (var a in args)
+                {
+                    cmd.Parameters.AddWithValue(a.Item1, a.Item2);
+                }
+                return cmd.ExecuteScalar();
+            }
+        }
+
+        private void WaitTest()
+        {
+            Thread.Sleep(3000);
+            while (_f.Tester.Status.Modules.Any(m => m.TestList.Any(t => t.RunStatus == DevTestRunID.Running)))
+            {
+                Thread.Sleep(200);
+            }
+            _f.Wait();
+        }
+
+        [Fact]
+        public void Init_OnWrittenRoot_RegistersEveryStep()
+        {
+            string root = PluginFixture.NewRoot();
+            string dir = root + "/Plugins/PluginDeviceTester/";
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(dir + "DevTesterSysCfg.xml", "<DevTesterSysCfg><ModuleId>208</ModuleId><Name>测试架</Name></DevTesterSysCfg>");
+            File.WriteAllText(dir + "DevTesterUsrCfg.xml", "<DevTesterUsrCfg><IsEnable>true</IsEnable></DevTesterUsrCfg>");
+            string old = mConfig.RootPath;
+            try
+            {
+                mConfig.RootPath = root;
+                DevTester tester = new DevTester();
+                Assert.True(tester.Init("", ""));
+                Assert.Equal(38, tester.GetMtdItems().Count);
+                Assert.All(tester.GetMtdItems(), a => Assert.Equal(2, a.Params.Count));
+                Assert.Contains(tester.GetMtdItems(), a => a.Name == "[公式计算]");
+            }
+            finally
+            {
+                mConfig.RootPath = old;
+            }
+        }
+
+        [Fact]
+        public void Formula_FromSequence_StoresVariable()
+        {
+            RUNState state = _f.Run("公式", PluginFixture.Step(0, "[公式计算]", "公式结果", "[进样口压力]*2+1"));
+            Assert.Equal(RUNState.Idle, state);
+            Assert.Equal("201.40000", _f.Var("公式结果"));
+        }
+
+        [Fact]
+        public void ManagerInsertTestData_JudgesInclusiveLimits()
+        {
+            DevTestManager manager = DevTestManager.GetInstance();
+            Assert.Equal("P", manager.InsertTestData("T-INS", "TSEPC0001", "99").PassFail);
+            Assert.Equal("P", manager.InsertTestData("T-INS", "TSEPC0001", "101").PassFail);
+            Assert.Equal("F", manager.InsertTestData("T-INS", "TSEPC0001", "101.01").PassFail);
+            Assert.Equal("P", manager.InsertTestData("T-INS", "TSDEV1000", "any text").PassFail);
+            Assert.Equal("F", manager.InsertTestData("T-INS", "TSEPC0001", "100", true).PassFail);
+            Assert.Null(manager.InsertTestData("T-INS", "NOSUCHCODE", "1"));
+            Assert.Null(manager.InsertTestData("T-INS", "", "1"));
+            DBTestData last = manager.InsertTestData("T-INS", "TSEPC0001", "100");
+            Assert.True(last.TestID > 1);
+            Assert.Equal("测试工装编号:1;", last.Comments);
+        }
+
+        [Fact]
+        public void Start_RunsBothModulesAsOneSequence()
+        {
+            P60040 board = _f.SysCtrl.Modules.OfType<P60040>().First();
+            board.SentCmds.Clear();
+            long before = Convert.ToInt64(Sql("testdb", "SELECT COUNT(*) FROM testdata WHERE TestCodeID = 1"));
+            RespMsg msg = _f.Tester.Start();
+            Assert.True(msg.Result);
+            WaitTest();
+            Assert.Equal(RUNState.Idle, _f.SysCtrl.Status.RunState);
+            Assert.Equal("Tester", _f.SysCtrl.Status.SeqName);
+            Assert.Equal("100.2", _f.Var("进样口压力"));
+            Assert.Equal("50.1", _f.Var("检测器压力"));
+            Assert.True(Convert.ToInt64(Sql("testdb", "SELECT COUNT(*) FROM testdata WHERE TestCodeID = 1")) > before);
+            Assert.Contains("C0..00SetGPIO 5 1", board.SentCmds);
+            Assert.False(board.GPIO[29]);
+        }
+
+        [Fact]
+        public void Start_Separately_RecordsEachSequence()
+        {
+            _f.Tester.UsrCfg.RunSeqSeparately = true;
+            try
+            {
+                _f.Tester.SetSeqState("进样口EPC读数", DevTestState.UnTested);
+                Assert.True(_f.Tester.Start().Result);
+                WaitTest();
+                DevTestRecord rec = mConfig.XmlRead(_f.Root + "/Plugins/PluginDeviceTester/DevTestRecord.xml", typeof(DevTestRecord)) as DevTestRecord;
+                Assert.Equal(DevTestState.Passed, rec.SeqTestResults.Params.First(a => a.Name == "进样口EPC读数").Value);
+                Assert.Equal(DevTestState.Passed, rec.SeqTestResults.Params.First(a => a.Name == "EPC占空比").Value);
+                Assert.StartsWith("进样口EPC:35.5,检测器EPC:42", rec.Lists.First(a => a.Name == "EPC占空比").Params[0].Value.ToString());
+            }
+            finally
+            {
+                _f.Tester.UsrCfg.RunSeqSeparately = false;
+            }
+        }
+
+        [Fact]
+        public void Stop_DuringRun_StopsIt()
+        {
+            _f.WriteMethod("长步骤", PluginFixture.Step(0, "[测试参数稳定性]", "a;b", "3;1;1"), PluginFixture.Step(1, "[公式计算]", "停止后", "1"));
+            _f.WriteSeq("长步骤", "长步骤");
+            SeqInterface.GetInstance().CurSeq = SeqInterface.GetInstance().LoadFromName("长步骤");
+            _f.SysCtrl.Start(1);
+            Thread.Sleep(500);
+            _f.Tester.Stop();
+            Assert.Equal(RUNState.Stop, _f.Wait());
+            Assert.Null(_f.Var("停止后"));
+        }
+
+        [Fact]
+        public void Print_PutsOneTaskWithFields()
+        {
+            DevTestModule m = _f.Tester.Status.Modules[0];
+            _f.Tester.InsertTestData(m.SN, "TSEPC0001", "100.5", "");
+            Assert.True(_f.Tester.GetTestDataInParams(m.SN, m.ParamList).Result);
+            Assert.Equal("100.5", m.TestDatas[0].Value);
+            long before = Convert.ToInt64(Sql("printdb", "SELECT COALESCE(MAX(id), 0) FROM printtask"));
+            Assert.True(_f.Tester.Print(m, m.TestDatas).Result);
+            object id = Sql("printdb", "SELECT id FROM printtask WHERE id > @id AND printuser = @sn", ("@id", before), ("@sn", m.SN));
+            Assert.NotNull(id);
+            Assert.Equal("100.5", Sql("printdb", "SELECT ParamValue FROM printinfo WHERE TaskId = @id AND ParamName = '进样口压力'", ("@id", id)));
+            Assert.Equal(m.SN, Sql("printdb", "SELECT ParamValue FROM printinfo WHERE TaskId = @id AND ParamName = 'SN'", ("@id", id)));
+            Assert.False(_f.Tester.Print(m, new List<DevTestData>()).Result);
+        }
+
+        [Fact]
+        public void CooldownAndBakeout_RunEachModulesSequence()
+        {
+            Assert.True(_f.Tester.Cooldown().Result);
+            Assert.Equal(RUNState.Idle, _f.Wait());
+            Assert.Equal("冷却", _f.SysCtrl.Status.SeqName);
+            Assert.True(_f.Tester.Bakeout().Result);
+            Assert.Equal(RUNState.Idle, _f.Wait());
+            Assert.Equal("EPC烘烤", _f.SysCtrl.Status.MtdName);
+            Assert.Contains("sequence is not found", _f.Tester.RunSeqWithName("无此序列").Info);
+        }
+
+        [Fact]
+        public void ClearDataAndClearTest_ResetThenDropVariables()
+        {
+            _f.Run("清除", PluginFixture.Step(0, "[公式计算]", "待清除", "2"));
+            _f.Tester.ClearData();
+            Assert.Equal("-1", _f.Var("待清除"));
+            Assert.True(_f.Tester.ClearTest().Result);
+            Assert.Empty(_f.Tester.GetVariables());
+        }
+
+        [Fact]
+        public void GetTestDataFromDB_ReadsLatestRecordData()
+        {
+            string sn = "T-RES-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            DBCommon.GetInstance().InsertTestData(new DBTestData() { ModuleSN = sn, TestCodeID = 2, TestID = 4, Result = "r", PassFail = "P", ValidFlag = "T", Comments = "" });
+            var data = new DevTestData("流量", "12.5");
+            DBCommon.GetInstance().InsertTestData(new DBTestData() { ModuleSN = sn, TestCodeID = 3, TestID = 4, Result = "r", PassFail = "P", ValidFlag = "T", Comments = JsonConvert.SerializeObject(data) });
+            var datas = new List<DevTestData>();
+            Assert.True(_f.Tester.GetTestDataFromDB(sn, ref datas).Result);
+            Assert.Equal("12.5", Assert.Single(datas).Value);
+        }
+
+        [Fact]
+        public void SetEnable_SavesAndGatesSteps()
+        {
+            DevTestManager.GetInstance().SetEnable(false);
+            try
+            {
+                Assert.Contains("<IsEnable>false</IsEnable>", File.ReadAllText(_f.Root + "/Plugins/PluginDeviceTester/DevTesterUsrCfg.xml"));
+                Assert.False(_f.Tester.SetMtdValue(PluginFixture.Step(0, "[公式计算]", "x", "1")));
+            }
+            finally
+            {
+                DevTestManager.GetInstance().SetEnable(true);
+            }
+            Assert.True(_f.Tester.SetMtdValue(PluginFixture.Step(0, "[公式计算]", "x", "1")));
+        }
+
+        [Fact]
+        public void Manager_RunsTestListAndResets()
+        {
+            DevTestManager manager = DevTestManager.GetInstance();
+            manager.Start();
+            Assert.True(manager.IsRunning());
+            DateTime end = DateTime.Now.AddSeconds(60);
+            while (manager.IsRunning() && DateTime.Now < end)
+            {
+                Thread.Sleep(200);
+            }
+            Assert.All(manager.Status.TestList, a => Assert.Equal(DevTestRunID.Finish, a.RunStatus));
+            Assert.All(manager.Status.TestList, a => Assert.Equal(DevTestState.Passed, a.RunResult));
+            manager.Reset();
+            Assert.All(manager.Status.TestList, a => Assert.Equal(DevTestRunID.Idle, a.RunStatus));
+        }
+    }
+}
