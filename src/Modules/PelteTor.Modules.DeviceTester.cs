@@ -64,7 +64,7 @@ namespace PelteTor.Modules
         /// <summary>
         /// RunNum defaults to 1, meaning one run per item unless the file sets otherwise.
         /// </summary>
-        [System.Xml.Serialization.XmlAttribute(" ")]
+        [System.Xml.Serialization.XmlAttribute("RunNum")]
         public int RunNum { get; set; } = 1;
 
         [System.Xml.Serialization.XmlAttribute("RunStatus")]
