@@ -56,7 +56,7 @@ namespace PluginDeviceTester.Tests
             string dir = root + "/Plugins/PluginDeviceTester/";
             Directory.CreateDirectory(dir);
             File.WriteAllText(dir + "DevTesterSysCfg.xml", "<DevTesterSysCfg><ModuleId>208</ModuleId><Name>测试架</Name></DevTesterSysCfg>");
-            File.WriteAllText(dir + "DevTesterUsrCfg.xml", "<DevTesterUsrCfg><IsEnable>true</IsEnable></DevTesterUsrCfg>");
+            File.WriteAllText(dir + "DevTesterUsrCfg.xml", "<DevTesterUsrCfg><IsEnable>true</IsEnable><Modules><DevTestModule Name=\"M\"><TestList><DevTestItem SeqName=\"S\" RunNum=\"2\" /></TestList></DevTestModule></Modules></DevTesterUsrCfg>");
             string old = mConfig.RootPath;
             try
             {
@@ -66,6 +66,7 @@ namespace PluginDeviceTester.Tests
                 Assert.Equal(38, tester.GetMtdItems().Count);
                 Assert.All(tester.GetMtdItems(), a => Assert.Equal(2, a.Params.Count));
                 Assert.Contains(tester.GetMtdItems(), a => a.Name == "[公式计算]");
+                Assert.Equal(2, tester.UsrCfg.Modules[0].TestList[0].RunNum);
             }
             finally
             {
