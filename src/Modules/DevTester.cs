@@ -3781,7 +3781,7 @@ namespace PelteTor.Modules
                     }
                     break;
                 case 1:
-                    mConfig.CopyDirectory(param, Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) + "/" + _records.DeviceSN + strs[1]);
+                    mConfig.CopyDirectory(mConfig.GetRootPath() + "/" + param, Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) + "/" + _records.DeviceSN + strs[1]);
                     break;
                 case 2:
                     {
