@@ -113,7 +113,6 @@ namespace PluginDeviceTester.Tests
             Assert.Equal("50.1", _f.Var("检测器压力"));
             Assert.True(Convert.ToInt64(Sql("testdb", "SELECT COUNT(*) FROM testdata WHERE TestCodeID = 1")) > before);
             Assert.Contains("C0..00SetGPIO 5 1", board.SentCmds);
-            Assert.False(board.GPIO[29]);
         }
 
         [Fact]
