@@ -39,11 +39,12 @@ namespace PluginDeviceTester.Tests
             }
         }
 
-        private void WaitTest()
+        private void WaitTest(Func<bool> done)
         {
-            Thread.Sleep(3000);
-            while (_f.Tester.Status.Modules.Any(m => m.TestList.Any(t => t.RunStatus == DevTestRunID.Running)))
+            DateTime end = DateTime.Now.AddSeconds(60);
+            while (!done())
             {
+                Assert.True(DateTime.Now < end, "test did not end");
                 Thread.Sleep(200);
             }
             _f.Wait();
@@ -106,7 +107,7 @@ namespace PluginDeviceTester.Tests
             long before = Convert.ToInt64(Sql("testdb", "SELECT COUNT(*) FROM testdata WHERE TestCodeID = 1"));
             RespMsg msg = _f.Tester.Start();
             Assert.True(msg.Result);
-            WaitTest();
+            WaitTest(() => board.SentCmds.Contains("C0..00SetGPIO 5 1"));
             Assert.Equal(RUNState.Idle, _f.SysCtrl.Status.RunState);
             Assert.Equal("Tester", _f.SysCtrl.Status.SeqName);
             Assert.Equal("100.2", _f.Var("进样口压力"));
@@ -122,8 +123,9 @@ namespace PluginDeviceTester.Tests
             try
             {
                 _f.Tester.SetSeqState("进样口EPC读数", DevTestState.UnTested);
+                _f.Tester.SetSeqState("EPC占空比", DevTestState.UnTested);
                 Assert.True(_f.Tester.Start().Result);
-                WaitTest();
+                WaitTest(() => _f.Tester.GetSeqState("EPC占空比") != DevTestState.UnTested);
                 DevTestRecord rec = mConfig.XmlRead(_f.Root + "/Plugins/PluginDeviceTester/DevTestRecord.xml", typeof(DevTestRecord)) as DevTestRecord;
                 Assert.Equal(DevTestState.Passed, rec.SeqTestResults.Params.First(a => a.Name == "进样口EPC读数").Value);
                 Assert.Equal(DevTestState.Passed, rec.SeqTestResults.Params.First(a => a.Name == "EPC占空比").Value);
