@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using PelteTor.Common;
-using PelteTor.DataDef;
 using PelteTor.Modules;
 
 namespace PelteTor.Example
