@@ -2,6 +2,7 @@
 // test, loads the device-tester plug-in and joins it as the workstation does.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using PelteTor.Common;
 using PelteTor.Modules;
 
@@ -31,6 +32,8 @@ namespace PelteTor.Example
         public static SysCtrl Start(string root)
         {
             mConfig.RootPath = root;
+            // 工作站在其根目录下运行: 相对路径以根目录为准
+            Directory.SetCurrentDirectory(root);
             SysCtrl sysCtrl = new SysCtrl();
             for (int i = 1; i <= 2; i++)
             {

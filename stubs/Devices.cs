@@ -1,7 +1,9 @@
 // Stand-in for the workstation's device modules (PelteTor.Modules): the devices are not rebuilt.
 // Each module reads its name, id, errors and method items from its system file and its SN and
-// readings from its user file, serves those readings and logs the commands it is sent.
+// readings from its user file, serves the file's current readings and logs the commands it is sent.
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using PelteTor.Common;
 using PelteTor.DataDef;
@@ -27,6 +29,8 @@ namespace PelteTor.Modules
     {
         protected ClientUsrCfg _usrCfg = new ClientUsrCfg();
         private bool _isInit = false;
+        private string _usrFile = "";
+        private DateTime _usrFileTime;
 
         public ClientSysCfg SysCfg { get; set; } = new ClientSysCfg();
         public string SN { get; set; } = "---";
@@ -43,6 +47,8 @@ namespace PelteTor.Modules
                 return false;
             }
             SysCfg = sysCfg;
+            _usrFile = usrFile;
+            _usrFileTime = File.GetLastWriteTimeUtc(usrFile);
             _usrCfg = mConfig.XmlRead(usrFile, typeof(ClientUsrCfg)) as ClientUsrCfg ?? new ClientUsrCfg();
             SN = _usrCfg.SN;
             _isInit = true;
@@ -75,6 +81,16 @@ namespace PelteTor.Modules
         }
         public DataStruct GetData(string key)
         {
+            // The user file is read again once rewritten; an unreadable file keeps the last readings.
+            lock (this)
+            {
+                DateTime time = _isInit ? File.GetLastWriteTimeUtc(_usrFile) : _usrFileTime;
+                if (time != _usrFileTime && mConfig.XmlRead(_usrFile, typeof(ClientUsrCfg)) is ClientUsrCfg usrCfg)
+                {
+                    _usrCfg = usrCfg;
+                    _usrFileTime = time;
+                }
+            }
             return _usrCfg.Datas.FirstOrDefault(a => a.Name == key);
         }
         public string SendData(string cmd, int timeout)

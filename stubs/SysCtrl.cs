@@ -63,6 +63,7 @@ namespace PelteTor.Modules
             }
             _needStop = false;
             Status.SeqName = seq.Name;
+            Status.RunStep = "";
             SetState(RUNState.Run);
             _runThread = new Thread(() => ThreadRun(seq, runNum));
             _runThread.IsBackground = true;

@@ -2050,8 +2050,11 @@ namespace PelteTor.Modules
         }
         private bool doTestParam(MtdValue mtd, string cmd, string param, string param2)
         {
-            // param2 is "time;interval;percent,…". The step waits time seconds. Fewer than three
-            // fields throws, which SetMtdValue turns into false.
+            // param is "name;name;…" and param2 is "time;interval;percent,…". For time seconds,
+            // every interval seconds, each named value is read through the system; a value no
+            // module serves fails the step. Each value's largest deviation from its average, in
+            // percent of the average, fails the step when above the percent at the same index.
+            // Fewer than three fields, or no read in time, throws, which SetMtdValue turns into false.
             string[] valueNames = param.Split(';');
             string[] param2s = param2.Split(';');
             int nTime = AConvert.ToInt32(param2s[0]);
@@ -2060,9 +2063,34 @@ namespace PelteTor.Modules
             string[] percentages = param2s[2].Split(',');
             double[] averages = new double[valueNames.Length];
             double[] percents = new double[valueNames.Length];
+            List<double>[] values = valueNames.Select(a => new List<double>()).ToArray();
             for (int i = 0; i < nTime; i++)
             {
                 Thread.Sleep(1000);
+                if ((i + 1) % nInterval != 0)
+                {
+                    continue;
+                }
+                for (int j = 0; j < valueNames.Length; j++)
+                {
+                    DataStruct ret = this.SysCtrl.GetData(valueNames[j]);
+                    if (ret == null)
+                    {
+                        mtd.Context = valueNames[j] + "无此数据";
+                        return false;
+                    }
+                    values[j].Add(ret.Value);
+                }
+            }
+            for (int j = 0; j < valueNames.Length; j++)
+            {
+                averages[j] = values[j].Average();
+                percents[j] = values[j].Max(a => Math.Abs(a - averages[j])) / Math.Abs(averages[j]) * 100;
+                if (percents[j] > AConvert.ToDouble(percentages[j]))
+                {
+                    mtd.Context = valueNames[j] + "波动" + percents[j].ToString("0.00") + "%,超过" + percentages[j] + "%";
+                    return false;
+                }
             }
             return true;
         }
@@ -3781,7 +3809,7 @@ namespace PelteTor.Modules
                     }
                     break;
                 case 1:
-                    mConfig.CopyDirectory(mConfig.GetRootPath() + "/" + param, Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) + "/" + _records.DeviceSN + strs[1]);
+                    mConfig.CopyDirectory(param, Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) + "/" + _records.DeviceSN + strs[1]);
                     break;
                 case 2:
                     {

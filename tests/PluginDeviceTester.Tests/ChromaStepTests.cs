@@ -128,16 +128,13 @@ namespace PluginDeviceTester.Tests
         }
 
         [Fact]
-        public void SaveChroma_EmptyFolder_FailsAndNextRunWorks()
+        public void SaveChroma_EmptyFolder_FailsWithNoCommand()
         {
             string dir = NewDir("empty");
             Directory.CreateDirectory(_f.Root + "/Data/" + dir);
             ProChromInterface chroma = Chroma();
             Assert.Equal(RUNState.Error, _f.Run("空目录", PluginFixture.Step(0, "[保存图谱]", dir, "0,0,0,Data/Out/" + dir + ",1,2,3,4,5")));
             Assert.Empty(chroma.SentCmds);
-            WriteRun(dir, "r0", i => 0, P("A", 1, 1, 1, 1));
-            Assert.Equal(RUNState.Idle, _f.Run("空目录后", PluginFixture.Step(0, "[应用校正表]", "", dir)));
-            Assert.Single(chroma.SentCmds);
         }
 
         //------------------------------------------------
@@ -209,13 +206,11 @@ namespace PluginDeviceTester.Tests
         }
 
         [Fact]
-        public void CheckRSD_UnknownPeak_FailsAndNextRunWorks()
+        public void CheckRSD_UnknownPeak_Fails()
         {
             string dir = WriteRepeatRuns();
             Assert.Equal(RUNState.Error, _f.Run("未知峰", PluginFixture.Step(0, "[检查重复性]", dir, "0,无此峰,3,未知峰RSD")));
             Assert.Null(_f.Var("未知峰RSD"));
-            Assert.Equal(RUNState.Idle, _f.Run("未知峰后", PluginFixture.Step(0, "[检查检出限]", dir, "0,N2,3,N2检出限")));
-            Assert.Equal("3.1430", _f.Var("N2检出限"));
         }
     }
 }

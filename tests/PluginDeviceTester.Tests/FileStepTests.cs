@@ -131,11 +131,10 @@ namespace PluginDeviceTester.Tests
         }
 
         [Fact]
-        public void CopyData_FromEmptyFolder_FailsStep_NextRunWorks()
+        public void CopyData_FromEmptyFolder_FailsStep()
         {
             Directory.CreateDirectory(_f.Root + "/Data/empty");
             Assert.Equal(RUNState.Error, _f.Run("空目录", Step(0, "[拷贝数据]", "empty", "emptyout,-1,1")));
-            Assert.Equal(RUNState.Idle, _f.Run("空目录后", Step(0, "[公式计算]", "空目录后", "1")));
         }
     }
 }

@@ -1,6 +1,10 @@
 using System;
 using System.Globalization;
+using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
 using PelteTor.Common;
 using PelteTor.DataDef;
 using PelteTor.Modules;
@@ -80,20 +84,55 @@ namespace PluginDeviceTester.Tests
             }
         }
 
+        /// <summary>
+        /// Rewrites the inlet module's user file with another pressure reading.
+        /// </summary>
+        private void SetInlet(string value)
+        {
+            string file = _f.Root + "/SysCfg/SEPC1UsrCfg.xml";
+            File.WriteAllText(file, Regex.Replace(File.ReadAllText(file), "(进样口压力</Name><Value>)[^<]*", "${1}" + value));
+        }
+
+        /// <summary>
+        /// Sets the inlet pressure ms after the step at time of the method starts running.
+        /// </summary>
+        private Task SetInletDuring(string method, double time, int ms, string value)
+        {
+            return Task.Run(() =>
+            {
+                while (!(_f.SysCtrl.Status.MtdName == method && _f.SysCtrl.Status.NowTime == time && _f.SysCtrl.Status.RunState == RUNState.Run))
+                {
+                    Thread.Sleep(20);
+                }
+                Thread.Sleep(ms);
+                SetInlet(value);
+            });
+        }
+
         [Fact]
         public void ReadingsAndValues_RunInOneSequence()
         {
-            RUNState state = _f.Run("读数数值",
-                S(0, "[获取数据]", "占空比", "平均占空比"),
-                S(1, "[测试数据]", "进样口压力,检测器压力", "0,进样口波动,检测器波动"),
-                S(2, "[测试参数稳定性]", "进样口压力", "0;1;5"),
-                S(3, "[公式计算]", "压力和", "[进样口压力]+[检测器压力]"),
-                S(4, "[对比数值]", "压力和", "检测器压力;151"),
-                S(5, "[获取数据]", "进样口压力", "进样口读数"),
-                S(6, "[对比数值]", "进样口读数", "<TSEPC0001>"));
+            RUNState state;
+            Task move = SetInletDuring("读数数值", 5, 2500, "100.7");
+            try
+            {
+                state = _f.Run("读数数值",
+                    S(0, "[获取数据]", "占空比", "平均占空比"),
+                    S(1, "[公式计算]", "压力和", "[进样口压力]+[检测器压力]"),
+                    S(2, "[对比数值]", "压力和", "检测器压力;151"),
+                    S(3, "[获取数据]", "进样口压力", "进样口读数"),
+                    S(4, "[对比数值]", "进样口读数", "<TSEPC0001>"),
+                    S(5, "[测试数据]", "进样口压力,检测器压力", "3,进样口波动,检测器波动"));
+                move.Wait();
+            }
+            finally
+            {
+                SetInlet("100.2");
+            }
             Assert.Equal(RUNState.Idle, state);
             Assert.Equal(38.75, double.Parse(_f.Var("平均占空比"), CultureInfo.InvariantCulture));
-            Assert.Equal("0.000", _f.Var("进样口波动"));
+            // Reads at 1 to 4 seconds of the step; the reading moves at 2.5.
+            Assert.Equal("0.500", _f.Var("进样口波动"));
             Assert.Equal("0.000", _f.Var("检测器波动"));
             Assert.Equal("150.30000", _f.Var("压力和"));
             Assert.Equal(DevTestState.Passed, Variable("压力和").Result);
@@ -102,6 +141,24 @@ namespace PluginDeviceTester.Tests
             Assert.Equal(DevTestState.Passed, inlet.Result);
             Assert.Equal(99, inlet.MinValue);
             Assert.Equal(101, inlet.MaxValue);
+        }
+
+        [Fact]
+        public void ParamStability_SteadyPasses_ReadingLeavingItsBandFails()
+        {
+            Assert.Equal(RUNState.Idle, _f.Run("稳定", S(0, "[测试参数稳定性]", "进样口压力;检测器压力", "2;1;0.1,0.1")));
+            Task move = SetInletDuring("不稳定", 0, 1500, "100.6");
+            try
+            {
+                // Reads 100.2, 100.6, 100.6: 0.27% from their average.
+                Assert.Equal(RUNState.Error, _f.Run("不稳定", S(0, "[测试参数稳定性]", "进样口压力;检测器压力", "3;1;0.2,0.1")));
+                move.Wait();
+            }
+            finally
+            {
+                SetInlet("100.2");
+            }
+            Assert.StartsWith("[测试参数稳定性]:进样口压力波动0.27%", _f.SysCtrl.Status.RunStep);
         }
 
         private static long Count(string where, string result)
@@ -197,6 +254,7 @@ namespace PluginDeviceTester.Tests
         [Theory]
         [InlineData("[发送指令]", "无此模块", "SET 1")]
         [InlineData("[获取数据]", "无此读数", "读数")]
+        [InlineData("[测试参数稳定性]", "无此读数", "1;1;5")]
         [InlineData("[保存记录]", "记录甲", "EPC读数")]
         public void Mistake_FailsStep_NextRunStillWorks(string step, string param, string param2)
         {

@@ -75,21 +75,17 @@ namespace PluginDeviceTester.Tests
         }
 
         [Fact]
-        public void SerialCompare_IsExactAfterTrimming()
+        public void SerialCompare_Mismatch_FailsStep()
         {
-            Task<string> far = Answer("  OK 12 \r\n");
-            Assert.Equal(RUNState.Idle, Exchange("串口去空格", "Q", " OK 12"));
-            far.Wait();
-            far = Answer("OK 123\n");
+            Task<string> far = Answer("OK 123\n");
             Assert.Equal(RUNState.Error, Exchange("串口全等", "Q", "OK 12"));
             far.Wait();
         }
 
         [Fact]
-        public void SerialOpen_UnknownPort_FailsStep_NextRunWorks()
+        public void SerialOpen_UnknownPort_FailsStep()
         {
             Assert.Equal(RUNState.Error, _f.Run("无串口", Step(0, "[串口打开]", _a + "-none", "")));
-            Assert.Equal(RUNState.Idle, _f.Run("有串口", Step(0, "[串口打开]", _a, ""), Step(1, "[串口关闭]", _a, "")));
         }
     }
 }

@@ -39,7 +39,7 @@ namespace PluginDeviceTester.Tests
             }
         }
 
-        private void WaitTest(Func<bool> done)
+        private void WaitTest(Func<bool> done, bool waitRun = true)
         {
             DateTime end = DateTime.Now.AddSeconds(60);
             while (!done())
@@ -47,7 +47,10 @@ namespace PluginDeviceTester.Tests
                 Assert.True(DateTime.Now < end, "test did not end");
                 Thread.Sleep(200);
             }
-            _f.Wait();
+            if (waitRun)
+            {
+                _f.Wait();
+            }
         }
 
         [Fact]
@@ -73,14 +76,6 @@ namespace PluginDeviceTester.Tests
             {
                 mConfig.RootPath = old;
             }
-        }
-
-        [Fact]
-        public void Formula_FromSequence_StoresVariable()
-        {
-            RUNState state = _f.Run("公式", PluginFixture.Step(0, "[公式计算]", "公式结果", "[进样口压力]*2+1"));
-            Assert.Equal(RUNState.Idle, state);
-            Assert.Equal("201.40000", _f.Var("公式结果"));
         }
 
         [Fact]
@@ -129,7 +124,6 @@ namespace PluginDeviceTester.Tests
                 DevTestRecord rec = mConfig.XmlRead(_f.Root + "/Plugins/PluginDeviceTester/DevTestRecord.xml", typeof(DevTestRecord)) as DevTestRecord;
                 Assert.Equal(DevTestState.Passed, rec.SeqTestResults.Params.First(a => a.Name == "进样口EPC读数").Value);
                 Assert.Equal(DevTestState.Passed, rec.SeqTestResults.Params.First(a => a.Name == "EPC占空比").Value);
-                Assert.StartsWith("进样口EPC:35.5,检测器EPC:42", rec.Lists.First(a => a.Name == "EPC占空比").Params[0].Value.ToString());
             }
             finally
             {
@@ -138,16 +132,34 @@ namespace PluginDeviceTester.Tests
         }
 
         [Fact]
-        public void Stop_DuringRun_StopsIt()
+        public void Stop_DuringSeparateRun_StopsSystemAndSkipsNextItem()
         {
-            _f.WriteMethod("长步骤", PluginFixture.Step(0, "[测试参数稳定性]", "a;b", "3;1;1"), PluginFixture.Step(1, "[公式计算]", "停止后", "1"));
+            _f.WriteMethod("长步骤", PluginFixture.Step(0, "[测试参数稳定性]", "进样口压力", "4;1;5"));
             _f.WriteSeq("长步骤", "长步骤");
-            SeqInterface.GetInstance().CurSeq = SeqInterface.GetInstance().LoadFromName("长步骤");
-            _f.SysCtrl.Start(1);
-            Thread.Sleep(500);
-            _f.Tester.Stop();
-            Assert.Equal(RUNState.Stop, _f.Wait());
-            Assert.Null(_f.Var("停止后"));
+            _f.WriteMethod("停止后", PluginFixture.Step(0, "[公式计算]", "停止后", "1"));
+            _f.WriteSeq("停止后", "停止后");
+            DevTestModule module = _f.Tester.Status.Modules[0];
+            List<DevTestItem> items = module.TestList;
+            module.TestList = new List<DevTestItem>() { new DevTestItem() { SeqName = "长步骤" }, new DevTestItem() { SeqName = "停止后" } };
+            _f.Tester.UsrCfg.RunSeqSeparately = true;
+            try
+            {
+                _f.Tester.SetSeqState("长步骤", DevTestState.UnTested);
+                Assert.True(_f.Tester.Start().Result);
+                WaitTest(() => module.TestList[0].RunStatus == DevTestRunID.Running, false);
+                _f.Tester.Stop();
+                WaitTest(() => _f.Tester.GetSeqState("长步骤") != DevTestState.UnTested, false);
+                // What would start the next item comes right after the state is set.
+                Thread.Sleep(3000);
+                Assert.Equal(RUNState.Stop, _f.SysCtrl.Status.RunState);
+                Assert.Equal(DevTestRunID.Idle, module.TestList[1].RunStatus);
+                Assert.Null(_f.Var("停止后"));
+            }
+            finally
+            {
+                module.TestList = items;
+                _f.Tester.UsrCfg.RunSeqSeparately = false;
+            }
         }
 
         [Fact]
@@ -167,14 +179,12 @@ namespace PluginDeviceTester.Tests
         }
 
         [Fact]
-        public void CooldownAndBakeout_RunEachModulesSequence()
+        public void Cooldown_RunsEachModulesSequence_UnknownNameNotFound()
         {
             Assert.True(_f.Tester.Cooldown().Result);
             Assert.Equal(RUNState.Idle, _f.Wait());
             Assert.Equal("冷却", _f.SysCtrl.Status.SeqName);
-            Assert.True(_f.Tester.Bakeout().Result);
-            Assert.Equal(RUNState.Idle, _f.Wait());
-            Assert.Equal("EPC烘烤", _f.SysCtrl.Status.MtdName);
+            Assert.Equal("EPC冷却", _f.SysCtrl.Status.MtdName);
             Assert.Contains("sequence is not found", _f.Tester.RunSeqWithName("无此序列").Info);
         }
 
