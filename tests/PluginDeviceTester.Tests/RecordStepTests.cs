@@ -100,8 +100,10 @@ namespace PluginDeviceTester.Tests
         {
             return Task.Run(() =>
             {
+                DateTime end = DateTime.Now.AddSeconds(60);
                 while (!(_f.SysCtrl.Status.MtdName == method && _f.SysCtrl.Status.NowTime == time && _f.SysCtrl.Status.RunState == RUNState.Run))
                 {
+                    Assert.True(DateTime.Now < end, "step did not start");
                     Thread.Sleep(20);
                 }
                 Thread.Sleep(ms);
