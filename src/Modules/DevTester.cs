@@ -1605,6 +1605,7 @@ namespace PelteTor.Modules
             {
                 // Runs the items of the module at index obj one at a time. An index past the list
                 // ends the thread with nothing run.
+                _needStop = false;
                 int index = AConvert.ToInt32(obj);
                 List<DevTestModule> modules = _status.Modules;
                 ISeqService seqService = SeqInterface.GetInstance();

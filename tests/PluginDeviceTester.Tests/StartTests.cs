@@ -131,35 +131,64 @@ namespace PluginDeviceTester.Tests
             }
         }
 
-        [Fact]
-        public void Stop_DuringSeparateRun_StopsSystemAndSkipsNextItem()
+        /// <summary>
+        /// Runs body with the first module holding one item per step, each in its own sequence,
+        /// in RunSeqSeparately mode.
+        /// </summary>
+        private void WithSeparateItems(Action<DevTestModule> body, params MtdValue[] steps)
         {
-            _f.WriteMethod("长步骤", PluginFixture.Step(0, "[测试参数稳定性]", "进样口压力", "4;1;5"));
-            _f.WriteSeq("长步骤", "长步骤");
-            _f.WriteMethod("停止后", PluginFixture.Step(0, "[公式计算]", "停止后", "1"));
-            _f.WriteSeq("停止后", "停止后");
             DevTestModule module = _f.Tester.Status.Modules[0];
             List<DevTestItem> items = module.TestList;
-            module.TestList = new List<DevTestItem>() { new DevTestItem() { SeqName = "长步骤" }, new DevTestItem() { SeqName = "停止后" } };
+            module.TestList = new List<DevTestItem>();
+            foreach (MtdValue step in steps)
+            {
+                string name = step.Params[0].Value.ToString();
+                _f.WriteMethod(name, step);
+                _f.WriteSeq(name, name);
+                module.TestList.Add(new DevTestItem() { SeqName = name });
+            }
             _f.Tester.UsrCfg.RunSeqSeparately = true;
             try
             {
-                _f.Tester.SetSeqState("长步骤", DevTestState.UnTested);
-                Assert.True(_f.Tester.Start().Result);
-                WaitTest(() => module.TestList[0].RunStatus == DevTestRunID.Running, false);
-                _f.Tester.Stop();
-                WaitTest(() => _f.Tester.GetSeqState("长步骤") != DevTestState.UnTested, false);
-                // What would start the next item comes right after the state is set.
-                Thread.Sleep(3000);
-                Assert.Equal(RUNState.Stop, _f.SysCtrl.Status.RunState);
-                Assert.Equal(DevTestRunID.Idle, module.TestList[1].RunStatus);
-                Assert.Null(_f.Var("停止后"));
+                body(module);
             }
             finally
             {
                 module.TestList = items;
                 _f.Tester.UsrCfg.RunSeqSeparately = false;
             }
+        }
+
+        [Fact]
+        public void Stop_DuringSeparateRun_StopsSystemAndSkipsNextItem()
+        {
+            WithSeparateItems(module =>
+            {
+                _f.Tester.SetSeqState("进样口压力", DevTestState.UnTested);
+                Assert.True(_f.Tester.Start().Result);
+                WaitTest(() => module.TestList[0].RunStatus == DevTestRunID.Running, false);
+                _f.Tester.Stop();
+                WaitTest(() => _f.Tester.GetSeqState("进样口压力") != DevTestState.UnTested, false);
+                // What would start the next item comes right after the state is set.
+                Thread.Sleep(3000);
+                Assert.Equal(RUNState.Stop, _f.SysCtrl.Status.RunState);
+                Assert.Equal(DevTestRunID.Idle, module.TestList[1].RunStatus);
+                Assert.Null(_f.Var("停止后"));
+            }, PluginFixture.Step(0, "[测试参数稳定性]", "进样口压力", "4;1;5"), PluginFixture.Step(0, "[公式计算]", "停止后", "1"));
+        }
+
+        [Fact]
+        public void StopWhileIdle_NextSeparateRunRunsBothItems()
+        {
+            WithSeparateItems(module =>
+            {
+                _f.Tester.Stop();
+                _f.Tester.SetSeqState("空闲停止二", DevTestState.UnTested);
+                Assert.True(_f.Tester.Start().Result);
+                WaitTest(() => _f.Tester.GetSeqState("空闲停止二") != DevTestState.UnTested);
+                Assert.Equal("1.00000", _f.Var("空闲停止一"));
+                Assert.Equal("2.00000", _f.Var("空闲停止二"));
+            }, PluginFixture.Step(0, "[公式计算]", "空闲停止一", "1"), PluginFixture.Step(0, "[公式计算]", "空闲停止二", "2"));
         }
 
         [Fact]
