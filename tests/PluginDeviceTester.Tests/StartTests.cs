@@ -132,20 +132,19 @@ namespace PluginDeviceTester.Tests
         }
 
         /// <summary>
-        /// Runs body with the first module holding one item per step, each in its own sequence,
-        /// in RunSeqSeparately mode.
+        /// Runs body with the first module holding one item per named sequence of one step, in
+        /// RunSeqSeparately mode.
         /// </summary>
-        private void WithSeparateItems(Action<DevTestModule> body, params MtdValue[] steps)
+        private void WithSeparateItems(Action<DevTestModule> body, params (string name, MtdValue step)[] seqs)
         {
             DevTestModule module = _f.Tester.Status.Modules[0];
             List<DevTestItem> items = module.TestList;
             module.TestList = new List<DevTestItem>();
-            foreach (MtdValue step in steps)
+            foreach (var seq in seqs)
             {
-                string name = step.Params[0].Value.ToString();
-                _f.WriteMethod(name, step);
-                _f.WriteSeq(name, name);
-                module.TestList.Add(new DevTestItem() { SeqName = name });
+                _f.WriteMethod(seq.name, seq.step);
+                _f.WriteSeq(seq.name, seq.name);
+                module.TestList.Add(new DevTestItem() { SeqName = seq.name });
             }
             _f.Tester.UsrCfg.RunSeqSeparately = true;
             try
@@ -164,17 +163,17 @@ namespace PluginDeviceTester.Tests
         {
             WithSeparateItems(module =>
             {
-                _f.Tester.SetSeqState("进样口压力", DevTestState.UnTested);
+                _f.Tester.SetSeqState("长步骤", DevTestState.UnTested);
                 Assert.True(_f.Tester.Start().Result);
                 WaitTest(() => module.TestList[0].RunStatus == DevTestRunID.Running, false);
                 _f.Tester.Stop();
-                WaitTest(() => _f.Tester.GetSeqState("进样口压力") != DevTestState.UnTested, false);
+                WaitTest(() => _f.Tester.GetSeqState("长步骤") != DevTestState.UnTested, false);
                 // What would start the next item comes right after the state is set.
                 Thread.Sleep(3000);
                 Assert.Equal(RUNState.Stop, _f.SysCtrl.Status.RunState);
                 Assert.Equal(DevTestRunID.Idle, module.TestList[1].RunStatus);
                 Assert.Null(_f.Var("停止后"));
-            }, PluginFixture.Step(0, "[测试参数稳定性]", "进样口压力", "4;1;5"), PluginFixture.Step(0, "[公式计算]", "停止后", "1"));
+            }, ("长步骤", PluginFixture.Step(0, "[测试参数稳定性]", "进样口压力", "4;1;5")), ("停止后", PluginFixture.Step(0, "[公式计算]", "停止后", "1")));
         }
 
         [Fact]
@@ -188,7 +187,7 @@ namespace PluginDeviceTester.Tests
                 WaitTest(() => _f.Tester.GetSeqState("空闲停止二") != DevTestState.UnTested);
                 Assert.Equal("1.00000", _f.Var("空闲停止一"));
                 Assert.Equal("2.00000", _f.Var("空闲停止二"));
-            }, PluginFixture.Step(0, "[公式计算]", "空闲停止一", "1"), PluginFixture.Step(0, "[公式计算]", "空闲停止二", "2"));
+            }, ("空闲停止一", PluginFixture.Step(0, "[公式计算]", "空闲停止一", "1")), ("空闲停止二", PluginFixture.Step(0, "[公式计算]", "空闲停止二", "2")));
         }
 
         [Fact]
