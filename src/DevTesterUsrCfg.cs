@@ -17,11 +17,11 @@ namespace PelteTor
         /// Database address and login, replaced at startup by the FTP config when one exists.
         /// </summary>
         public string DBIP = "10.4.0.157";
-        public string User1 = "mytest";
-        public string User2 = "<db-password>";
+        public string User1 = "";
+        public string User2 = "";
         public string PrintIP = "10.4.15.150";
-        public string User3 = "Print";
-        public string User4 = "<printer-db-password>";
+        public string User3 = "";
+        public string User4 = "";
         /// <summary>
         /// Sequence name suffixes. Each module's name is prefixed before lookup.
         /// </summary>

@@ -122,9 +122,9 @@ namespace PelteTor.Modules
         protected bool _isRunning;
         /// <summary>
         /// Checked only between sequences in ThreadRun; it stops the loop after the current
-        /// sequence finishes and is reset there.
+        /// sequence finishes and is reset there and when ThreadRun begins.
         /// </summary>
-        private bool _needStop;
+        private volatile bool _needStop;
 
         private string cfgPath = "";
         private Thread _ThreadRun;
@@ -216,10 +216,12 @@ namespace PelteTor.Modules
                     {
                         if (_usrCfg.Modules[i].Available)
                         {
-                            // CreateModule returns null on any failure, and the calls on the next
-                            // lines would then throw into the outer catch, stopping the rest of
-                            // Init.
+                            // CreateModule returns null on any failure; that module is skipped.
                             var module = CreateModule(_usrCfg.Modules[i]);
+                            if (module == null)
+                            {
+                                continue;
+                            }
                             ErrorHandler.GetInstance().AddErrorCfgList(module.GetErrorCfgs());
                             MtdInterface.GetInstance().AddMtdItems(module.GetMtdItems());
                             SysCtrl.Modules.Add(module);
@@ -299,7 +301,11 @@ namespace PelteTor.Modules
                 module.Init(mConfig.GetRootPath() + "/Plugins/PluginDeviceTester/" + item.SysCfgFile, mConfig.GetRootPath() + "/Plugins/PluginDeviceTester/" + item.UsrCfgFile);
                 return module;
             }
-            catch { return null; }
+            catch (Exception ex)
+            {
+                Log.Error(item.Type + ":" + ex.Message);
+                return null;
+            }
         }
 
 
@@ -493,6 +499,7 @@ namespace PelteTor.Modules
         {
             try
             {
+                _needStop = false;
                 //每次运行检验之前同步状态列表
                 for (int i = 0; i < _status.TestList.Count; i++)
                 {
@@ -556,8 +563,8 @@ namespace PelteTor.Modules
                         if (_needStop)
                         {
                             _needStop = false;
-                            // Exits before DealResult, so the failed or stopped item keeps its old
-                            // TestValue.
+                            // The stopped item's result is dealt with before the run ends.
+                            DealResult(i);
                             break;
                         }
 

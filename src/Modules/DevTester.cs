@@ -191,14 +191,15 @@ namespace PelteTor.Modules
             {
                 // The configured type name has its prefix rewritten to PelteTor.Modules. The
                 // instance is created from the assembly that defines SysCtrl. Any failure,
-                // including an unknown type, yields null.
+                // including an unknown type, is logged and yields null.
                 item.Type = item.Type.Replace("DravobexLib.", "PelteTor.Modules.");
                 IModule ret = typeof(SysCtrl).Assembly.CreateInstance(item.Type) as IModule;
                 ret.Init(mConfig.GetRootPath() + "/Plugins/PluginDeviceTester/" + item.SysCfgFile, mConfig.GetRootPath() + "/Plugins/PluginDeviceTester/" + item.UsrCfgFile);
                 return ret;
             }
-            catch
+            catch (Exception ex)
             {
+                Log.Error(item.Type + ":" + ex.Message);
                 return null;
             }
         }
@@ -236,6 +237,7 @@ namespace PelteTor.Modules
                     DBTestSpec spec = DBCommon.GetInstance().GetTestSpecItem(t.TestCodeID);
                     SetVarValue(spec.Description_CN, t.Result);
                 }
+                SysCtrl.SysStateChanged -= Notify_SysStateChanged;
                 SysCtrl.SysStateChanged += Notify_SysStateChanged;
                 msg.Result = true;
             }
@@ -482,11 +484,11 @@ namespace PelteTor.Modules
                     _lastState = status.RunState;
                 }
             }
-            catch
+            catch (Exception ex)
             {
-
+                Log.Error(ex);
             }
-            // Exceptions in the handler are swallowed; it always returns true.
+            // Exceptions in the handler are logged; it always returns true.
             return true;
         }
         private void Notify_MesgChanged(string mesg)
@@ -620,6 +622,10 @@ namespace PelteTor.Modules
                         if (_sysCfg.Modules[i].Available)
                         {
                             IModule module = CreateModule(_sysCfg.Modules[i]);
+                            if (module == null)
+                            {
+                                continue;
+                            }
                             ErrorHandler.GetInstance().AddErrorCfgList(module.GetErrorCfgs());
                             MtdInterface.GetInstance().AddMtdItems(module.GetMtdItems());
                             _modules.Add(module);
@@ -1027,7 +1033,7 @@ namespace PelteTor.Modules
                 // The flag takes effect in ThreadRun2 once the current item's wait returns.
                 this.SysCtrl.Stop();
                 _needStop = true;
-
+                msg.Result = true;
             }
             catch (Exception ex)
             {
@@ -2010,9 +2016,8 @@ namespace PelteTor.Modules
         //-----------------------------------------
         private bool doTestDevice(MtdValue mtd, string cmd, string param, string param2)
         {
-            // Only SEPC, P60040 and F6800 modules are checked. The loop stops at the first of them
-            // that is Ready, so modules after it are not examined. A module that is not ready
-            // fails the step, with its state in Context.
+            // Only SEPC, P60040 and F6800 modules are checked, each of them. A module that is not
+            // ready fails the step, with its state in Context.
             foreach (var m in this.SysCtrl.Modules)
             {
                 uint nErrorId = 0;
@@ -2032,7 +2037,7 @@ namespace PelteTor.Modules
                 {
                     if (m.GetState() == ModuleState.Ready)
                     {
-                        break;
+                        continue;
                     }
                     Notify_MesgChanged(m.GetName() + "状态为:" + m.GetState().ToString());
                     mtd.Context = m.GetName() + "状态为:" + m.GetState().ToString();
@@ -2385,10 +2390,11 @@ namespace PelteTor.Modules
                 }
                 double rsd = GetRSD(rData);
                 double limitRsd = rsdLimit;
-                // Per-peak limits are matched by position in the calculated list, not by name.
-                if (refRSDs.Count > i)
+                // Per-peak limits are matched by the listed peak's name.
+                int rsdIndex = refPeakNames.FindIndex(a => a == refPeak.List[calcPeakIndexs[i]].name);
+                if (rsdIndex >= 0)
                 {
-                    limitRsd = refRSDs[i];
+                    limitRsd = refRSDs[rsdIndex];
                 }
                 if (rsd > limitRsd)
                 {
@@ -3500,7 +3506,7 @@ namespace PelteTor.Modules
             {
                 ret = SaveRecordToDB(param2s[0]);
             }
-            return true;
+            return ret;
         }
         private bool doCopyData(MtdValue mtd, string cmd, string param, string param2)
         {
@@ -3647,9 +3653,8 @@ namespace PelteTor.Modules
                         Log.Info(param+"接收数据:"+result);
                         return result;
                     });
-                    // TryAdd keeps an existing entry, so a second read on the same port before
-                    // closing is not stored.
-                    keyValuePairs.TryAdd(param, task);
+                    // A later read on the same port replaces the earlier one.
+                    keyValuePairs[param] = task;
                     Log.Info($"添加接收数据到任务中");
                     return true;
                 }

@@ -166,16 +166,16 @@ namespace PelteTor.Modules
     {
 
         public string DBIP = "203.0.113.10";
-        public string User1 = "root";
-        public string User2 = "<db-password>";
+        public string User1 = "";
+        public string User2 = "";
 
         /// <summary>
         /// This value carries a port fragment after the quote, so it is joined into a connection
         /// string as it stands rather than parsed as an address.
         /// </summary>
         public string PrintIP = "192.168.1.160';port='3307";
-        public string User3 = "printuser";
-        public string User4 = "<printer-password>";
+        public string User3 = "";
+        public string User4 = "";
         public string DefaultStatus = "0";
         public string BakeoutName = "老化";
         public string CooldownName = "关机";

@@ -84,6 +84,22 @@ namespace PluginDeviceTester.Tests
             }
         }
 
+        [Fact]
+        public void TestDevice_LaterModuleNotReady_FailsStep()
+        {
+            SEPC off = new SEPC() { SysCfg = new ClientSysCfg() { Name = "断开EPC", ModuleId = 9 } };
+            _f.SysCtrl.Modules.Add(off);
+            try
+            {
+                Assert.Equal(RUNState.Error, _f.Run("设备断开", S(0, "[测试仪器状态]", "", "")));
+                Assert.Contains("断开EPC状态为:Init", _f.SysCtrl.Status.RunStep);
+            }
+            finally
+            {
+                _f.SysCtrl.Modules.Remove(off);
+            }
+        }
+
         /// <summary>
         /// Rewrites the inlet module's user file with another pressure reading.
         /// </summary>
@@ -204,8 +220,7 @@ namespace PluginDeviceTester.Tests
             MtdValue rec = Record("布局记录", 3);
             Assert.Equal(RUNState.Idle, _f.Run("记录布局",
                 S(0, "[公式计算]", "布局值", "7"),
-                S(1, "[保存记录]", "布局值", "布局记录,2"),
-                S(2, "[保存记录]", "布局值", "布局记录,3")));
+                S(1, "[保存记录]", "布局值", "布局记录,2")));
             string[] fields = rec.Context.Split(';');
             Assert.Equal(new[] { " ", " ", "布局值" }, fields.Skip(1));
             DateTime.ParseExact(fields[0], "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
@@ -213,6 +228,7 @@ namespace PluginDeviceTester.Tests
             Assert.Equal("-1", rec.Params[0].Value);
 
             Assert.Equal(RUNState.Error, _f.Run("记录越界", S(0, "[测试记录]", "布局记录", "布局值,布局值,布局值,布局值")));
+            Assert.Equal(RUNState.Error, _f.Run("保存越界", S(0, "[保存记录]", "布局值", "布局记录,3")));
             Assert.Equal(4, rec.Context.Split(';').Length);
             Assert.Equal(3, rec.Params.Count);
         }

@@ -42,9 +42,10 @@ namespace PluginDeviceTester.Tests
         }
 
         /// <summary>
-        /// The far end, open before the run: reads one line and writes the answer back; gives the line read.
+        /// The far end, open before the run: reads one line and writes its answer back, for each
+        /// answer; gives the lines read, joined by ','.
         /// </summary>
-        private Task<string> Answer(string answer)
+        private Task<string> Answer(params string[] answers)
         {
             var port = new SerialPort(_b) { ReadTimeout = 10000 };
             port.Open();
@@ -52,10 +53,14 @@ namespace PluginDeviceTester.Tests
             {
                 using (port)
                 {
-                    string line = port.ReadLine();
-                    port.Write(answer);
+                    string[] lines = new string[answers.Length];
+                    for (int i = 0; i < answers.Length; i++)
+                    {
+                        lines[i] = port.ReadLine();
+                        port.Write(answers[i]);
+                    }
                     Thread.Sleep(500);
-                    return line;
+                    return string.Join(",", lines);
                 }
             });
         }
@@ -72,6 +77,17 @@ namespace PluginDeviceTester.Tests
             Task<string> far = Answer("PONG\n");
             Assert.Equal(RUNState.Idle, Exchange("串口", "PING", "PONG"));
             Assert.Equal("PING", far.Result);
+        }
+
+        [Fact]
+        public void SerialRead_TwiceBeforeClose_ComparesTheLaterRead()
+        {
+            Task<string> far = Answer("ONE\n", "TWO\n");
+            Assert.Equal(RUNState.Idle, _f.Run("串口两次", Step(0, "[串口打开]", _a, "115200,None,8,One"),
+                Step(1, "[串口发送]", _a, "A"), Step(2, "[串口读取]", _a, "5"), Step(3, "[串口数据对比]", _a, "ONE"),
+                Step(4, "[串口发送]", _a, "B"), Step(5, "[串口读取]", _a, "5"), Step(6, "[串口数据对比]", _a, "TWO"),
+                Step(7, "[串口关闭]", _a, "")));
+            Assert.Equal("A,B", far.Result);
         }
 
         [Fact]

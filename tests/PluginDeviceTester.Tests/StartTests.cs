@@ -79,6 +79,39 @@ namespace PluginDeviceTester.Tests
         }
 
         [Fact]
+        public void UnknownModuleType_IsSkipped_LaterModulesStillLoad()
+        {
+            string root = PluginFixture.NewRoot();
+            string dir = root + "/Plugins/PluginDeviceTester/";
+            Directory.CreateDirectory(dir);
+            mConfig.CopyDirectory(AppContext.BaseDirectory + "Plugins/PluginDeviceTester/SysCfg", dir);
+            string bad = "<ModuleItem><Type>PelteTor.Modules.NoSuchModule</Type><Available>true</Available></ModuleItem>";
+            string item = "<ModuleItem><Type>PelteTor.Modules.{0}</Type><SysCfgFile>SysCfg/{1}SysCfg.xml</SysCfgFile><UsrCfgFile>SysCfg/{1}UsrCfg.xml</UsrCfgFile><Available>true</Available></ModuleItem>";
+            File.WriteAllText(dir + "DevTesterSysCfg.xml", "<DevTesterSysCfg><ModuleId>208</ModuleId><Name>测试架</Name><Modules>" + bad + string.Format(item, "P60040", "P60040") + "</Modules></DevTesterSysCfg>");
+            File.WriteAllText(dir + "DevTesterUsrCfg.xml", "<DevTesterUsrCfg><IsEnable>true</IsEnable></DevTesterUsrCfg>");
+            File.WriteAllText(dir + "PluginDeviceTesterUsrCfg.xml", "<DevTestManagerUsrCfg><Modules>" + bad + string.Format(item, "ProChromInterface", "ProChrom") + "</Modules></DevTestManagerUsrCfg>");
+            string old = mConfig.RootPath;
+            try
+            {
+                mConfig.RootPath = root;
+                SysCtrl sysCtrl = new SysCtrl();
+                DevTester tester = new DevTester() { SysCtrl = sysCtrl };
+                Assert.True(tester.Init("", ""));
+                sysCtrl.Modules.Add(tester);
+                tester.SetModules(sysCtrl.Modules);
+                Assert.Contains(sysCtrl.Modules, a => a is P60040);
+                DevTestManager manager = new DevTestManager() { SysCtrl = sysCtrl };
+                manager.Init();
+                Assert.NotNull(manager.IProChrom);
+                Assert.NotNull(tester.ThermCtrl);
+            }
+            finally
+            {
+                mConfig.RootPath = old;
+            }
+        }
+
+        [Fact]
         public void ManagerInsertTestData_JudgesInclusiveLimits()
         {
             DevTestManager manager = DevTestManager.GetInstance();
@@ -269,6 +302,16 @@ namespace PluginDeviceTester.Tests
             Assert.All(manager.Status.TestList, a => Assert.Equal(DevTestState.Passed, a.RunResult));
             manager.Reset();
             Assert.All(manager.Status.TestList, a => Assert.Equal(DevTestRunID.Idle, a.RunStatus));
+        }
+
+        [Fact]
+        public void ManagerStopWhileIdle_NextRunRunsEveryItem()
+        {
+            DevTestManager manager = DevTestManager.GetInstance();
+            manager.Stop();
+            manager.Start();
+            WaitTest(() => !manager.IsRunning(), false);
+            Assert.All(manager.Status.TestList, a => Assert.Equal(DevTestRunID.Finish, a.RunStatus));
         }
     }
 }
