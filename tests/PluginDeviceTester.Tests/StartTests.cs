@@ -53,24 +53,19 @@ namespace PluginDeviceTester.Tests
             }
         }
 
-        [Fact]
-        public void Init_OnWrittenRoot_RegistersEveryStep()
+        /// <summary>
+        /// Runs body with the root pointed at a new folder; gives body the plug-in's folder in it.
+        /// </summary>
+        private static void WithWrittenRoot(Action<string> body)
         {
             string root = PluginFixture.NewRoot();
             string dir = root + "/Plugins/PluginDeviceTester/";
             Directory.CreateDirectory(dir);
-            File.WriteAllText(dir + "DevTesterSysCfg.xml", "<DevTesterSysCfg><ModuleId>208</ModuleId><Name>测试架</Name></DevTesterSysCfg>");
-            File.WriteAllText(dir + "DevTesterUsrCfg.xml", "<DevTesterUsrCfg><IsEnable>true</IsEnable><Modules><DevTestModule Name=\"M\"><TestList><DevTestItem SeqName=\"S\" RunNum=\"2\" /></TestList></DevTestModule></Modules></DevTesterUsrCfg>");
             string old = mConfig.RootPath;
             try
             {
                 mConfig.RootPath = root;
-                DevTester tester = new DevTester();
-                Assert.True(tester.Init("", ""));
-                Assert.Equal(38, tester.GetMtdItems().Count);
-                Assert.All(tester.GetMtdItems(), a => Assert.Equal(2, a.Params.Count));
-                Assert.Contains(tester.GetMtdItems(), a => a.Name == "[公式计算]");
-                Assert.Equal(2, tester.UsrCfg.Modules[0].TestList[0].RunNum);
+                body(dir);
             }
             finally
             {
@@ -79,21 +74,32 @@ namespace PluginDeviceTester.Tests
         }
 
         [Fact]
+        public void Init_OnWrittenRoot_RegistersEveryStep()
+        {
+            WithWrittenRoot(dir =>
+            {
+                File.WriteAllText(dir + "DevTesterSysCfg.xml", "<DevTesterSysCfg><ModuleId>208</ModuleId><Name>测试架</Name></DevTesterSysCfg>");
+                File.WriteAllText(dir + "DevTesterUsrCfg.xml", "<DevTesterUsrCfg><IsEnable>true</IsEnable><Modules><DevTestModule Name=\"M\"><TestList><DevTestItem SeqName=\"S\" RunNum=\"2\" /></TestList></DevTestModule></Modules></DevTesterUsrCfg>");
+                DevTester tester = new DevTester();
+                Assert.True(tester.Init("", ""));
+                Assert.Equal(38, tester.GetMtdItems().Count);
+                Assert.All(tester.GetMtdItems(), a => Assert.Equal(2, a.Params.Count));
+                Assert.Contains(tester.GetMtdItems(), a => a.Name == "[公式计算]");
+                Assert.Equal(2, tester.UsrCfg.Modules[0].TestList[0].RunNum);
+            });
+        }
+
+        [Fact]
         public void UnknownModuleType_IsSkipped_LaterModulesStillLoad()
         {
-            string root = PluginFixture.NewRoot();
-            string dir = root + "/Plugins/PluginDeviceTester/";
-            Directory.CreateDirectory(dir);
-            mConfig.CopyDirectory(AppContext.BaseDirectory + "Plugins/PluginDeviceTester/SysCfg", dir);
-            string bad = "<ModuleItem><Type>PelteTor.Modules.NoSuchModule</Type><Available>true</Available></ModuleItem>";
-            string item = "<ModuleItem><Type>PelteTor.Modules.{0}</Type><SysCfgFile>SysCfg/{1}SysCfg.xml</SysCfgFile><UsrCfgFile>SysCfg/{1}UsrCfg.xml</UsrCfgFile><Available>true</Available></ModuleItem>";
-            File.WriteAllText(dir + "DevTesterSysCfg.xml", "<DevTesterSysCfg><ModuleId>208</ModuleId><Name>测试架</Name><Modules>" + bad + string.Format(item, "P60040", "P60040") + "</Modules></DevTesterSysCfg>");
-            File.WriteAllText(dir + "DevTesterUsrCfg.xml", "<DevTesterUsrCfg><IsEnable>true</IsEnable></DevTesterUsrCfg>");
-            File.WriteAllText(dir + "PluginDeviceTesterUsrCfg.xml", "<DevTestManagerUsrCfg><Modules>" + bad + string.Format(item, "ProChromInterface", "ProChrom") + "</Modules></DevTestManagerUsrCfg>");
-            string old = mConfig.RootPath;
-            try
+            WithWrittenRoot(dir =>
             {
-                mConfig.RootPath = root;
+                mConfig.CopyDirectory(AppContext.BaseDirectory + "Plugins/PluginDeviceTester/SysCfg", dir);
+                string bad = "<ModuleItem><Type>PelteTor.Modules.NoSuchModule</Type><Available>true</Available></ModuleItem>";
+                string item = "<ModuleItem><Type>PelteTor.Modules.{0}</Type><SysCfgFile>SysCfg/{1}SysCfg.xml</SysCfgFile><UsrCfgFile>SysCfg/{1}UsrCfg.xml</UsrCfgFile><Available>true</Available></ModuleItem>";
+                File.WriteAllText(dir + "DevTesterSysCfg.xml", "<DevTesterSysCfg><ModuleId>208</ModuleId><Name>测试架</Name><Modules>" + bad + string.Format(item, "P60040", "P60040") + "</Modules></DevTesterSysCfg>");
+                File.WriteAllText(dir + "DevTesterUsrCfg.xml", "<DevTesterUsrCfg><IsEnable>true</IsEnable></DevTesterUsrCfg>");
+                File.WriteAllText(dir + "PluginDeviceTesterUsrCfg.xml", "<DevTestManagerUsrCfg><Modules>" + bad + string.Format(item, "ProChromInterface", "ProChrom") + "</Modules></DevTestManagerUsrCfg>");
                 SysCtrl sysCtrl = new SysCtrl();
                 DevTester tester = new DevTester() { SysCtrl = sysCtrl };
                 Assert.True(tester.Init("", ""));
@@ -104,11 +110,7 @@ namespace PluginDeviceTester.Tests
                 manager.Init();
                 Assert.NotNull(manager.IProChrom);
                 Assert.NotNull(tester.ThermCtrl);
-            }
-            finally
-            {
-                mConfig.RootPath = old;
-            }
+            });
         }
 
         [Fact]
@@ -293,11 +295,7 @@ namespace PluginDeviceTester.Tests
             DevTestManager manager = DevTestManager.GetInstance();
             manager.Start();
             Assert.True(manager.IsRunning());
-            DateTime end = DateTime.Now.AddSeconds(60);
-            while (manager.IsRunning() && DateTime.Now < end)
-            {
-                Thread.Sleep(200);
-            }
+            WaitTest(() => !manager.IsRunning(), false);
             Assert.All(manager.Status.TestList, a => Assert.Equal(DevTestRunID.Finish, a.RunStatus));
             Assert.All(manager.Status.TestList, a => Assert.Equal(DevTestState.Passed, a.RunResult));
             manager.Reset();
