@@ -11,7 +11,7 @@ namespace PelteTor
         public string Name = "EPC180";
         public string SeqName = "";
         /// <summary>
-        /// Items not marked are set to Ignored by ThreadRun2.
+        /// Items not marked are set to Ignored by ThreadRunSeparately.
         /// </summary>
         public bool NeedRun = true;
         /// <summary>

@@ -127,7 +127,7 @@ namespace PelteTor.Modules
         private volatile bool _needStop;
 
         private string cfgPath = "";
-        private Thread _ThreadRun;
+        private Thread _testThread;
         private DevTestManagerUsrCfg _usrCfg;
         private DevTestStatus _status = new DevTestStatus();
         //对应Tester中测试次序的索引
@@ -272,11 +272,11 @@ namespace PelteTor.Modules
         }
 
         //设置是否可以
-        public void SetEnable(bool isable)
+        public void SetEnable(bool isEnable)
         {
             try
             {
-                Tester.UsrCfg.IsEnable = isable;
+                Tester.UsrCfg.IsEnable = isEnable;
                 Tester.SaveUsrCfg();
             }
             catch (Exception ex)
@@ -364,9 +364,9 @@ namespace PelteTor.Modules
                 // Set before the thread starts so a second Start call is rejected even before
                 // ThreadRun begins.
                 _isRunning = true;
-                _ThreadRun = new Thread(ThreadRun);
-                _ThreadRun.IsBackground = true;
-                _ThreadRun.Start();
+                _testThread = new Thread(ThreadRun);
+                _testThread.IsBackground = true;
+                _testThread.Start();
             }
             catch (Exception ex)
             {
@@ -517,13 +517,13 @@ namespace PelteTor.Modules
                     if (_status.TestList[i].RunStatus == DevTestRunID.Idle && _usrCfg.TestList[i].NeedRun)
                     {
                         //注入成模块故障
-                        var SeqFullName = _usrCfg.TestList[i].SeqName;
+                        var seqName = _usrCfg.TestList[i].SeqName;
 
                         //读取检验序列文件
-                        var seq = SeqInterface.GetInstance().LoadFromName(SeqFullName, true);
+                        var seq = SeqInterface.GetInstance().LoadFromName(seqName, true);
                         if (seq == null)
                         {
-                            mMessageBox.ShowWarning(SeqFullName + "序列不存在");
+                            mMessageBox.ShowWarning(seqName + "序列不存在");
                             // A missing sequence ends the whole run, not just this item.
                             break;
                         }

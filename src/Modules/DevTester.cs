@@ -157,10 +157,10 @@ namespace PelteTor.Modules
 
                 // The connect thread runs for the life of the process. Init returns about a second
                 // after starting it, whether or not its setup has finished.
-                _runThread = new System.Threading.Thread(ThreadConnect);
-                _runThread.IsBackground = true;
-                _runThread.Priority = System.Threading.ThreadPriority.Lowest;
-                _runThread.Start();
+                _connectThread = new System.Threading.Thread(ThreadConnect);
+                _connectThread.IsBackground = true;
+                _connectThread.Priority = System.Threading.ThreadPriority.Lowest;
+                _connectThread.Start();
                 System.Threading.Thread.Sleep(1000);
                 return true;
             }
@@ -807,7 +807,7 @@ namespace PelteTor.Modules
         /// Pending serial reads, at most one per port name. [串口数据对比] consumes them and [串口关闭] drops
         /// them.
         /// </summary>
-        private ConcurrentDictionary<string, Task<string>> keyValuePairs = new ConcurrentDictionary<string, Task<string>>();
+        private ConcurrentDictionary<string, Task<string>> serialReads = new ConcurrentDictionary<string, Task<string>>();
         private List<SerialPort> serialPorts = new List<SerialPort>();
         /// <summary>
         /// 刷新测试信息
@@ -996,15 +996,15 @@ namespace PelteTor.Modules
                     // Otherwise the selected items of both modules run as one combined sequence.
                     if (_usrCfg.RunSeqSeparately || _status.Modules.Count == 1)
                     {
-                        _ThreadRun = new System.Threading.Thread(ThreadRun2);
-                        _ThreadRun.IsBackground = true;
-                        _ThreadRun.Start(0);
+                        _testThread = new System.Threading.Thread(ThreadRunSeparately);
+                        _testThread.IsBackground = true;
+                        _testThread.Start(0);
                     }
                     else
                     {
-                        _ThreadRun = new System.Threading.Thread(ThreadRun);
-                        _ThreadRun.IsBackground = true;
-                        _ThreadRun.Start();
+                        _testThread = new System.Threading.Thread(ThreadRun);
+                        _testThread.IsBackground = true;
+                        _testThread.Start();
                     }
                 }
                 
@@ -1017,8 +1017,8 @@ namespace PelteTor.Modules
             return msg;
         }
         /// <summary>
-        /// ThreadRun2 polls _needStop after each item. _isTesting keeps Start from launching a
-        /// second run.
+        /// ThreadRunSeparately polls _needStop after each item. _isTesting keeps Start from
+        /// launching a second run.
         /// </summary>
         bool _needStop = false;
         bool _isTesting = false;
@@ -1030,7 +1030,7 @@ namespace PelteTor.Modules
             RespMsg msg = new RespMsg();
             try
             {
-                // The flag takes effect in ThreadRun2 once the current item's wait returns.
+                // The flag takes effect in ThreadRunSeparately once the current item's wait returns.
                 this.SysCtrl.Stop();
                 _needStop = true;
                 msg.Result = true;
@@ -1426,34 +1426,34 @@ namespace PelteTor.Modules
         /// </summary>
         private double CalcSignalNoise(DateValues data, int interval, int time)
         {
-            double min = double.MaxValue;
-            double max = double.MinValue;
-            double time0 = double.MaxValue;
+            double minSpread = double.MaxValue;
+            double windowMax = double.MinValue;
+            double windowMin = double.MaxValue;
             for (int i = 0; i < data.List.Count; i++)
             {
                 int index = i % (20 * interval);
                 if (index > 0 && index < 20 * time)
                 {
-                    if (max < data.List[i].Value)
+                    if (windowMax < data.List[i].Value)
                     {
-                        max = data.List[i].Value;
+                        windowMax = data.List[i].Value;
                     }
-                    if (time0 > data.List[i].Value)
+                    if (windowMin > data.List[i].Value)
                     {
-                        time0 = data.List[i].Value;
+                        windowMin = data.List[i].Value;
                     }
                 }
                 else if (index == 20 * time)
                 {
-                    if (min > (max - time0))
+                    if (minSpread > (windowMax - windowMin))
                     {
-                        min = max - time0;
+                        minSpread = windowMax - windowMin;
                     }
-                    max = double.MinValue;
-                    time0 = double.MaxValue;
+                    windowMax = double.MinValue;
+                    windowMin = double.MaxValue;
                 }
             }
-            return min * 0.8;
+            return minSpread * 0.8;
         }
         /// <summary>
         /// Max minus min of values strictly inside (startTime, endTime). An empty window throws.
@@ -1605,7 +1605,7 @@ namespace PelteTor.Modules
             return testData;
         }
         #endregion
-        private void ThreadRun2(Object obj)
+        private void ThreadRunSeparately(Object obj)
         {
             try
             {
@@ -1697,9 +1697,9 @@ namespace PelteTor.Modules
         {
             try
             {
-                // Unlike ThreadRun2, missing sequences are logged and skipped, and the thread does
-                // not wait for the run. _isTesting clears about two seconds after Start, and the
-                // state handler also clears it on Stop, Error or Idle.
+                // Unlike ThreadRunSeparately, missing sequences are logged and skipped, and the
+                // thread does not wait for the run. _isTesting clears about two seconds after Start,
+                // and the state handler also clears it on Stop, Error or Idle.
                 _needStop = false;
                 List<DevTestModule> modules = _status.Modules;
                 ISeqService seqService = SeqInterface.GetInstance();
@@ -1711,13 +1711,13 @@ namespace PelteTor.Modules
                     {
                         if (item.NeedRun)
                         {
-                            Sequence mpmSeq = seqService.LoadFromName(item.SeqName);
-                            if (mpmSeq == null)
+                            Sequence itemSeq = seqService.LoadFromName(item.SeqName);
+                            if (itemSeq == null)
                             {
                                 Log.Error("<TESTER> " + item.SeqName + " sequence is not found");
                                 continue;
                             }
-                            foreach (var i in mpmSeq.List)
+                            foreach (var i in itemSeq.List)
                             {
                                 i.SampleName = modules[0].SN;
                                 i.Comment = item.SeqName;
@@ -1734,13 +1734,13 @@ namespace PelteTor.Modules
                     {
                         if (item.NeedRun)
                         {
-                            Sequence mpmSeq = seqService.LoadFromName(item.SeqName);
-                            if (mpmSeq == null)
+                            Sequence itemSeq = seqService.LoadFromName(item.SeqName);
+                            if (itemSeq == null)
                             {
                                 Log.Error("<TESTER> " + item.SeqName + " sequence is not found");
                                 continue;
                             }
-                            foreach (var i in mpmSeq.List)
+                            foreach (var i in itemSeq.List)
                             {
                                 i.SampleName = modules[1].SN;
                                 i.Comment = item.SeqName;
@@ -1766,9 +1766,9 @@ namespace PelteTor.Modules
             }
             _isTesting = false;
         }
-        System.Threading.Thread _runThread = null;
+        System.Threading.Thread _connectThread = null;
         RUNState _lastState = RUNState.Idle;
-        System.Threading.Thread _ThreadRun = null;
+        System.Threading.Thread _testThread = null;
         private void ThreadConnect()
         {
             try
@@ -1915,8 +1915,8 @@ namespace PelteTor.Modules
         {
             // Only the simple name before the first comma is used. Returning null leaves
             // resolution to fail as it otherwise would.
-            string strTemp = args.Name.Split(',')[0];
-            string strAssemblyFile = mConfig.GetRootPath() + "/Plugins/PluginDeviceTester/" + strTemp + ".dll";
+            string assemblyName = args.Name.Split(',')[0];
+            string strAssemblyFile = mConfig.GetRootPath() + "/Plugins/PluginDeviceTester/" + assemblyName + ".dll";
             if (File.Exists(strAssemblyFile))
             {
                 return Assembly.LoadFile(strAssemblyFile);
@@ -2417,22 +2417,22 @@ namespace PelteTor.Modules
 
             for (int i = 0; i < calcPeakIndexs.Count; i++)
             {
-                double maxRotM = double.MinValue;
-                double minRotM = double.MaxValue;
+                double maxRT = double.MinValue;
+                double minRT = double.MaxValue;
                 foreach (var d in dirDatas)
                 {
-                    if (d.List[calcPeakIndexs[i]].apexTime > maxRotM)
+                    if (d.List[calcPeakIndexs[i]].apexTime > maxRT)
                     {
-                        maxRotM = d.List[calcPeakIndexs[i]].apexTime;
+                        maxRT = d.List[calcPeakIndexs[i]].apexTime;
                     }
-                    if (d.List[calcPeakIndexs[i]].apexTime < minRotM)
+                    if (d.List[calcPeakIndexs[i]].apexTime < minRT)
                     {
-                        minRotM = d.List[calcPeakIndexs[i]].apexTime;
+                        minRT = d.List[calcPeakIndexs[i]].apexTime;
                     }
                 }
                 // The retention-time spread may not exceed rtLimit, and the stored time is the
                 // midpoint. For example, 2.10, 2.14, 2.12 give a spread of 0.04 and 2.12.
-                double dev = maxRotM - minRotM;
+                double dev = maxRT - minRT;
                 if (dev > rtLimit)
                 {
                     string mesg = string.Format("{0}目录下数据的{1}的RT偏差为{2:0.00}min大于阈值{3:0.00}min验证失败", dir1, refPeak.List[calcPeakIndexs[i]].name, dev, rtLimit);
@@ -2446,7 +2446,7 @@ namespace PelteTor.Modules
                 int keyIndex = curIntegCalib.List.FindIndex(a => a.name == refPeak.List[calcPeakIndexs[i]].name);
                 if (keyIndex >= 0)
                 {
-                    curIntegCalib.List[keyIndex].apexTime = (maxRotM + minRotM) / 2.0f;
+                    curIntegCalib.List[keyIndex].apexTime = (maxRT + minRT) / 2.0f;
                 }
             }
             for (int i = 0; i < calcPeakIndexs.Count; i++)
@@ -2536,9 +2536,9 @@ namespace PelteTor.Modules
             for (int i = 0; i < dirs.Length; i++)
             {
                 dirs[i] = dirs[i].Replace("Data/", "");
-                List<string> nameOnly = Directory.GetDirectories(mConfig.GetRootPath() + "/Data/" + ParseSNFromParam(dirs[i])).ToList();
-                nameOnly.Sort();
-                if (nameOnly.Count < 1)
+                List<string> runDirs = Directory.GetDirectories(mConfig.GetRootPath() + "/Data/" + ParseSNFromParam(dirs[i])).ToList();
+                runDirs.Sort();
+                if (runDirs.Count < 1)
                 {
                     return false;
                 }
@@ -2547,7 +2547,7 @@ namespace PelteTor.Modules
                 if (!calibFlag)
                 {
                     {
-                        string mesg = "CMssPA " + nameOnly[nameOnly.Count - 1];
+                        string mesg = "CMssPA " + runDirs[runDirs.Count - 1];
                         _prochroma.SendData(mesg, 1000);
                     }
                     {
@@ -2596,7 +2596,7 @@ namespace PelteTor.Modules
             string compName = strs[2];
             double limitMin = AConvert.ToDouble(strs[3]);
             double limitMax = AConvert.ToDouble(strs[4]);
-            int nextTestCode = AConvert.ToInt32(strs[6]);
+            int recIndex = AConvert.ToInt32(strs[6]);
             ChannelInfo integInfo = refInfo.List[CH];
             string refHeaderfile = integInfo.IntegCalibs;
             if (string.IsNullOrEmpty(refHeaderfile))
@@ -2627,7 +2627,7 @@ namespace PelteTor.Modules
                 {
                     val = iCalib.apexTime;
                 }
-                SaveRecordToXml(strs[5], nextTestCode, "", val);
+                SaveRecordToXml(strs[5], recIndex, "", val);
                 if (val < limitMin || val > limitMax)
                 {
                     string mesg = string.Format("{0}中的{1}的{2}为{3}，不在{4}-{5}范围内", param, peakName, compName, val, limitMin, limitMax);
@@ -2655,15 +2655,15 @@ namespace PelteTor.Modules
             double limitMax = AConvert.ToDouble(strs[4]);
             string valName = strs[5];
             param = param.Replace("Data/", "");
-            List<string> nameOnly = Directory.GetDirectories(mConfig.GetRootPath() + "/Data/" + param).ToList();
-            nameOnly.Sort();
+            List<string> dirs = Directory.GetDirectories(mConfig.GetRootPath() + "/Data/" + param).ToList();
+            dirs.Sort();
             List<IntegResult> dirDatas = new List<IntegResult>();
-            int n = nameOnly.Count - 3;
-            for (int i = nameOnly.Count - 1; i >= 1 && i >= n; i--) //遍历每个文件夹
+            int n = dirs.Count - 3;
+            for (int i = dirs.Count - 1; i >= 1 && i >= n; i--) //遍历每个文件夹
             {
-                if (Path.GetExtension(nameOnly[i]) == ".data")
+                if (Path.GetExtension(dirs[i]) == ".data")
                 {
-                    DataInfo refInfo = mConfig.XmlRead(nameOnly[i] + "/Info.xml", typeof(DataInfo)) as DataInfo;
+                    DataInfo refInfo = mConfig.XmlRead(dirs[i] + "/Info.xml", typeof(DataInfo)) as DataInfo;
                     if (refInfo.List.Count <= CH)
                     {
                         return false;
@@ -2673,7 +2673,7 @@ namespace PelteTor.Modules
                     {
                         refHeaderfile = refInfo.List[CH].Name + "_Peaks.xml";
                     }
-                    IntegResult peakRets = mConfig.XmlRead(nameOnly[i] + "/" + refHeaderfile, typeof(IntegResult)) as IntegResult;
+                    IntegResult peakRets = mConfig.XmlRead(dirs[i] + "/" + refHeaderfile, typeof(IntegResult)) as IntegResult;
                     if (peakRets == null)
                     {
                         return false;
@@ -3009,30 +3009,30 @@ namespace PelteTor.Modules
             string dataName = strs[4];
             double calcNoise = double.MaxValue;
             string srcDir = mConfig.GetRootPath() + "/Data/" + ParseSNFromParam(param);
-            List<string> nameOnly = Directory.GetDirectories(srcDir).ToList();
-            nameOnly.Sort();
+            List<string> dirs = Directory.GetDirectories(srcDir).ToList();
+            dirs.Sort();
             List<IntegResult> dirDatas = new List<IntegResult>();
-            int n = nameOnly.Count - numSample;
-            if (nameOnly.Count == 0)
+            int n = dirs.Count - numSample;
+            if (dirs.Count == 0)
             {
                 Log.Error("<TESTER> No data found in path " + srcDir);
             }
-            for (int i = nameOnly.Count - 1; i >= 0 && i >= n; i--) //遍历每个文件夹
+            for (int i = dirs.Count - 1; i >= 0 && i >= n; i--) //遍历每个文件夹
             {
-                if (Path.GetExtension(nameOnly[i]) == ".data")
+                if (Path.GetExtension(dirs[i]) == ".data")
                 {
-                    DataInfo refInfo = mConfig.XmlRead(nameOnly[i] + "/Info.xml", typeof(DataInfo)) as DataInfo;
+                    DataInfo refInfo = mConfig.XmlRead(dirs[i] + "/Info.xml", typeof(DataInfo)) as DataInfo;
                     if (refInfo.List.Count <= channel)
                     {
                         return false;
                     }
-                    DateValues rawData = DataDefiner.File2DateValues(nameOnly[i] + "/" + refInfo.List[channel].RawData);
+                    DateValues rawData = DataDefiner.File2DateValues(dirs[i] + "/" + refInfo.List[channel].RawData);
                     if (rawData.List.Count == 0)
                     {
-                        Log.Error("<TESTER> No point found in data " + nameOnly[i]);
+                        Log.Error("<TESTER> No point found in data " + dirs[i]);
                     }
                     double val = CalcSignalNoise(rawData, interval, time);
-                    Log.Info($"<TESTER> Signal noise is {val} in data {nameOnly[i]}");
+                    Log.Info($"<TESTER> Signal noise is {val} in data {dirs[i]}");
                     if (val < calcNoise)
                     {
                         calcNoise = val;
@@ -3058,30 +3058,30 @@ namespace PelteTor.Modules
             string dataName = strs[4];
             double calcDrift = double.MaxValue;
             string srcDir = mConfig.GetRootPath() + "/Data/" + ParseSNFromParam(param);
-            List<string> nameOnly = Directory.GetDirectories(srcDir).ToList();
-            nameOnly.Sort();
+            List<string> dirs = Directory.GetDirectories(srcDir).ToList();
+            dirs.Sort();
             List<IntegResult> dirDatas = new List<IntegResult>();
-            int n = nameOnly.Count - numSample;
-            if (nameOnly.Count == 0)
+            int n = dirs.Count - numSample;
+            if (dirs.Count == 0)
             {
                 Log.Error("<TESTER> No data found in path " + srcDir);
             }
-            for (int i = nameOnly.Count - 1; i >= 0 && i >= n; i--) //遍历每个文件夹
+            for (int i = dirs.Count - 1; i >= 0 && i >= n; i--) //遍历每个文件夹
             {
-                if (Path.GetExtension(nameOnly[i]) == ".data")
+                if (Path.GetExtension(dirs[i]) == ".data")
                 {
-                    DataInfo refInfo = mConfig.XmlRead(nameOnly[i] + "/Info.xml", typeof(DataInfo)) as DataInfo;
+                    DataInfo refInfo = mConfig.XmlRead(dirs[i] + "/Info.xml", typeof(DataInfo)) as DataInfo;
                     if (refInfo.List.Count <= channel)
                     {
                         return false;
                     }
-                    DateValues rawData = DataDefiner.File2DateValues(nameOnly[i] + "/" + refInfo.List[channel].RawData);
+                    DateValues rawData = DataDefiner.File2DateValues(dirs[i] + "/" + refInfo.List[channel].RawData);
                     if (rawData.List.Count == 0)
                     {
-                        Log.Error("<TESTER> No point found in data " + nameOnly[i]);
+                        Log.Error("<TESTER> No point found in data " + dirs[i]);
                     }
                     double val = CalcSignalDrift(rawData, startTime, endTime);
-                    Log.Info($"<TESTER> Signal drift is {val} from {startTime}min to {endTime}min in data {nameOnly[i]}");
+                    Log.Info($"<TESTER> Signal drift is {val} from {startTime}min to {endTime}min in data {dirs[i]}");
                     if (val < calcDrift)
                     {
                         calcDrift = val;
@@ -3105,39 +3105,39 @@ namespace PelteTor.Modules
             double endTime = AConvert.ToDouble(strs[2]);
             int channel = AConvert.ToInt32(strs[3]);
             string dataName = strs[4];
-            double satisSignal = double.MaxValue;
+            double calcSignal = double.MaxValue;
             string srcDir = mConfig.GetRootPath() + "/Data/" + ParseSNFromParam(param);
-            List<string> nameOnly = Directory.GetDirectories(srcDir).ToList();
-            nameOnly.Sort();
+            List<string> dirs = Directory.GetDirectories(srcDir).ToList();
+            dirs.Sort();
             List<IntegResult> dirDatas = new List<IntegResult>();
-            int n = nameOnly.Count - numSample;
-            if (nameOnly.Count == 0)
+            int n = dirs.Count - numSample;
+            if (dirs.Count == 0)
             {
                 Log.Error("<TESTER> No data found in path " + srcDir);
             }
-            for (int i = nameOnly.Count - 1; i >= 0 && i >= n; i--) //遍历每个文件夹
+            for (int i = dirs.Count - 1; i >= 0 && i >= n; i--) //遍历每个文件夹
             {
-                if (Path.GetExtension(nameOnly[i]) == ".data")
+                if (Path.GetExtension(dirs[i]) == ".data")
                 {
-                    DataInfo refInfo = mConfig.XmlRead(nameOnly[i] + "/Info.xml", typeof(DataInfo)) as DataInfo;
+                    DataInfo refInfo = mConfig.XmlRead(dirs[i] + "/Info.xml", typeof(DataInfo)) as DataInfo;
                     if (refInfo.List.Count <= channel)
                     {
                         return false;
                     }
-                    DateValues rawData = DataDefiner.File2DateValues(nameOnly[i] + "/" + refInfo.List[channel].RawData);
+                    DateValues rawData = DataDefiner.File2DateValues(dirs[i] + "/" + refInfo.List[channel].RawData);
                     if (rawData.List.Count == 0)
                     {
-                        Log.Error("<TESTER> No point found in data " + nameOnly[i]);
+                        Log.Error("<TESTER> No point found in data " + dirs[i]);
                     }
                     double val = CalcSignalData(rawData, startTime, endTime);
-                    Log.Info($"<TESTER> Signal data is {val} from {startTime}min to {endTime}min in data {nameOnly[i]}");
-                    if (val < satisSignal)
+                    Log.Info($"<TESTER> Signal data is {val} from {startTime}min to {endTime}min in data {dirs[i]}");
+                    if (val < calcSignal)
                     {
-                        satisSignal = val;
+                        calcSignal = val;
                     }
                 }
             }
-            SetVarValue(dataName, satisSignal.ToString("0.000"), DevTestState.Normal);
+            SetVarValue(dataName, calcSignal.ToString("0.000"), DevTestState.Normal);
             return true;
         }
         private bool doCheckLimit(MtdValue mtd, string cmd, string param, string param2)
@@ -3155,16 +3155,16 @@ namespace PelteTor.Modules
             int numSample = AConvert.ToInt32(strs[2]);
             string valName = strs[3];
             param = param.Replace("Data/", "");
-            List<string> nameOnly = Directory.GetDirectories(mConfig.GetRootPath() + "/Data/" + param).ToList();
-            nameOnly.Sort();
+            List<string> dirs = Directory.GetDirectories(mConfig.GetRootPath() + "/Data/" + param).ToList();
+            dirs.Sort();
             List<IntegResult> dirDatas = new List<IntegResult>();
-            int n = nameOnly.Count - numSample;
+            int n = dirs.Count - numSample;
             List<double> vals = new List<double>();
-            for (int i = nameOnly.Count - 1; i >= 1 && i >= n; i--) //遍历每个文件夹
+            for (int i = dirs.Count - 1; i >= 1 && i >= n; i--) //遍历每个文件夹
             {
-                if (Path.GetExtension(nameOnly[i]) == ".data") //比较扩展名  
+                if (Path.GetExtension(dirs[i]) == ".data") //比较扩展名  
                 {
-                    DataInfo refInfo = mConfig.XmlRead(nameOnly[i] + "/Info.xml", typeof(DataInfo)) as DataInfo;
+                    DataInfo refInfo = mConfig.XmlRead(dirs[i] + "/Info.xml", typeof(DataInfo)) as DataInfo;
                     if (refInfo.List.Count <= CH)
                     {
                         return false;
@@ -3174,7 +3174,7 @@ namespace PelteTor.Modules
                     {
                         refHeaderfile = refInfo.List[CH].Name + "_Peaks.xml";
                     }
-                    IntegResult peakRets = mConfig.XmlRead(nameOnly[i] + "/" + refHeaderfile, typeof(IntegResult)) as IntegResult;
+                    IntegResult peakRets = mConfig.XmlRead(dirs[i] + "/" + refHeaderfile, typeof(IntegResult)) as IntegResult;
                     if (peakRets == null)
                     {
                         return false;
@@ -3192,24 +3192,24 @@ namespace PelteTor.Modules
             {
                 return false;
             }
-            double rsd = 0;
+            double sum = 0;
             foreach (var v in vals)
             {
-                rsd += v;
+                sum += v;
             }
-            double val = rsd / vals.Count;
-            rsd = 0;
+            double mean = sum / vals.Count;
+            sum = 0;
             foreach (var v in vals)
             {
-                rsd += (v - val) * (v - val);
+                sum += (v - mean) * (v - mean);
             }
-            rsd = 3.143 * Math.Sqrt(rsd / (vals.Count - 1));
-            SetVarValue(valName, rsd.ToString("0.0000"), DevTestState.Normal);
+            double limit = 3.143 * Math.Sqrt(sum / (vals.Count - 1));
+            SetVarValue(valName, limit.ToString("0.0000"), DevTestState.Normal);
             return true;
         }
         private bool doCheckRSD(MtdValue mtd, string cmd, string param, string param2)
         {
-            int nextIndex = 0;
+            int offset = 0;
             string[] strs = param2.Split(',');
             if (strs.Length < 2)
             {
@@ -3220,24 +3220,24 @@ namespace PelteTor.Modules
             string rsdDataType = "浓度";
             if (strs.Length > 4)
             {
-                nextIndex = 1;
+                offset = 1;
                 rsdDataType = strs[2];
             }
             int CH = AConvert.ToInt32(strs[0]);
             string peakName = strs[1];
-            int numSample = AConvert.ToInt32(strs[2 + nextIndex]);
-            string valName = strs[3 + nextIndex];
+            int numSample = AConvert.ToInt32(strs[2 + offset]);
+            string valName = strs[3 + offset];
             param = param.Replace("Data/", "");
-            List<string> nameOnly = Directory.GetDirectories(mConfig.GetRootPath() + "/Data/" + param).ToList();
-            nameOnly.Sort();
+            List<string> dirs = Directory.GetDirectories(mConfig.GetRootPath() + "/Data/" + param).ToList();
+            dirs.Sort();
             List<IntegResult> dirDatas = new List<IntegResult>();
-            int n = nameOnly.Count - numSample;
+            int n = dirs.Count - numSample;
             List<double> vals = new List<double>();
-            for (int i = nameOnly.Count - 1; i >= 1 && i >= n; i--) //遍历每个文件夹
+            for (int i = dirs.Count - 1; i >= 1 && i >= n; i--) //遍历每个文件夹
             {
-                if (Path.GetExtension(nameOnly[i]) == ".data") //比较扩展名  
+                if (Path.GetExtension(dirs[i]) == ".data") //比较扩展名  
                 {
-                    DataInfo refInfo = mConfig.XmlRead(nameOnly[i] + "/Info.xml", typeof(DataInfo)) as DataInfo;
+                    DataInfo refInfo = mConfig.XmlRead(dirs[i] + "/Info.xml", typeof(DataInfo)) as DataInfo;
                     if (refInfo.List.Count <= CH)
                     {
                         return false;
@@ -3247,7 +3247,7 @@ namespace PelteTor.Modules
                     {
                         refHeaderfile = refInfo.List[CH].Name + "_Peaks.xml";
                     }
-                    IntegResult peakRets = mConfig.XmlRead(nameOnly[i] + "/" + refHeaderfile, typeof(IntegResult)) as IntegResult;
+                    IntegResult peakRets = mConfig.XmlRead(dirs[i] + "/" + refHeaderfile, typeof(IntegResult)) as IntegResult;
                     if (peakRets == null)
                     {
                         return false;
@@ -3495,12 +3495,12 @@ namespace PelteTor.Modules
             {
                 return false;
             }
-            int nextTestCode = AConvert.ToInt32(param2s[1]);
+            int recIndex = AConvert.ToInt32(param2s[1]);
             bool ret = true;
             foreach (var v in variables)
             {
-                ret &= SaveRecordToXml(param2s[0], nextTestCode, v, GetDataFromName(v));
-                nextTestCode++;
+                ret &= SaveRecordToXml(param2s[0], recIndex, v, GetDataFromName(v));
+                recIndex++;
             }
             if (ret)
             {
@@ -3521,8 +3521,8 @@ namespace PelteTor.Modules
             int index = AConvert.ToInt32(strs[1]);
             int n = AConvert.ToInt32(strs[2]);
             param = param.Replace("Data/", "");
-            List<string> nameOnly = Directory.GetDirectories(mConfig.GetRootPath() + "/Data/" + param).ToList();
-            nameOnly.Sort();
+            List<string> dirs = Directory.GetDirectories(mConfig.GetRootPath() + "/Data/" + param).ToList();
+            dirs.Sort();
             strs[0] = strs[0].Replace("Data/", "");
             string destDir = mConfig.GetRootPath() + "/Data/" + strs[0];
             if (!Directory.Exists(destDir))
@@ -3531,15 +3531,15 @@ namespace PelteTor.Modules
             }
             if (index < 0)
             {
-                index = nameOnly.Count + index;
+                index = dirs.Count + index;
             }
             if (index < 0)
             {
                 return false;
             }
-            for (int i = index; i < nameOnly.Count && i < index + n; i++)
+            for (int i = index; i < dirs.Count && i < index + n; i++)
             {
-                mConfig.CopyDirectory(nameOnly[i], destDir);
+                mConfig.CopyDirectory(dirs[i], destDir);
                 if (strs.Length > 3)
                 {
                     if (Directory.Exists(destDir + "/" + strs[3]))
@@ -3547,8 +3547,8 @@ namespace PelteTor.Modules
                         Directory.Delete(destDir + "/" + strs[3], true);
                         Thread.Sleep(1000);
                     }
-                    string sampleX = Path.GetFileName(nameOnly[i]);
-                    Directory.Move(destDir + "/" + sampleX, destDir + "/" + strs[3]);
+                    string runName = Path.GetFileName(dirs[i]);
+                    Directory.Move(destDir + "/" + runName, destDir + "/" + strs[3]);
                 }
             }
             return true;
@@ -3654,7 +3654,7 @@ namespace PelteTor.Modules
                         return result;
                     });
                     // A later read on the same port replaces the earlier one.
-                    keyValuePairs[param] = task;
+                    serialReads[param] = task;
                     Log.Info($"添加接收数据到任务中");
                     return true;
                 }
@@ -3676,7 +3676,7 @@ namespace PelteTor.Modules
             {
                 // Blocks until the read ends. A read timeout surfaces as an exception and fails
                 // the step. The match is exact after trimming both sides.
-                if (keyValuePairs.TryGetValue(param, out Task<string> task))
+                if (serialReads.TryGetValue(param, out Task<string> task))
                 {
                     task.Wait();
                     Log.Info("对比数据:"+param2+" "+task.Result);
@@ -3703,7 +3703,7 @@ namespace PelteTor.Modules
             {
                 // Waits about ten seconds for the board, then pulses seven pairs in turn, 200 ms
                 // on and 200 ms off: GPIO 27 with 11, 28 with 12, through 33 with 10.
-                int[] arrays = new int[]{11,12,13,14,8,9,10};
+                int[] pairedPins = new int[]{11,12,13,14,8,9,10};
                 var wait = 0;
                 if (_thermCtrl == null)
                 {
@@ -3719,10 +3719,10 @@ namespace PelteTor.Modules
                 {
                     Console.WriteLine(i);
                     _thermCtrl.SetGPIO((i + 1) + 26, true);
-                    _thermCtrl.SetGPIO(arrays[i], true);
+                    _thermCtrl.SetGPIO(pairedPins[i], true);
                     Thread.Sleep(200);
                     _thermCtrl.SetGPIO((i + 1) + 26, false);
-                    _thermCtrl.SetGPIO(arrays[i], false);
+                    _thermCtrl.SetGPIO(pairedPins[i], false);
                     Thread.Sleep(200);
                 }                
                 return true;
@@ -3742,7 +3742,7 @@ namespace PelteTor.Modules
                 {
                     if (serialPort.IsOpen) serialPort.Close();
                     // Dropping the pending read lets the next read on this port be stored.
-                    keyValuePairs.TryRemove(param,out Task<string> task);
+                    serialReads.TryRemove(param,out Task<string> task);
                     return true;
                 }
                 else
@@ -3953,8 +3953,8 @@ namespace PelteTor.Modules
                 SetVarValue(param, null, DevTestState.Passed);
                 Notify_MesgChanged(mesg + "结果成功");
             }
-            // With ShowError off, set by ThreadRun2 from the item, a failed comparison still lets
-            // the step pass.
+            // With ShowError off, set by ThreadRunSeparately from the item, a failed comparison
+            // still lets the step pass.
             return ret || !ShowError;
         }
         private bool doSetVar(MtdValue mtd, string cmd, string param, string param2)
