@@ -69,7 +69,7 @@ namespace PelteTor.Modules
         //工装标识序号
         public int TesterID = 1;
         //检验模块列表
-        public List<PelteTor.DataDef.ModuleItem> Modules = new List<ModuleItem>();
+        public List<ModuleItem> Modules = new List<ModuleItem>();
     }
 
     public enum DevTestRunID
@@ -314,7 +314,7 @@ namespace PelteTor.Modules
         {
             //错误,当一个程序集不能找到时
             //解析程序集中的文件名
-            String assemblyFileName = args.Name.Split(',')[0];
+            string assemblyFileName = args.Name.Split(',')[0];
             //从定义dll目录中查找
             string file = mConfig.GetRootPath() + @"\Plugins\DevTestTest\" + assemblyFileName + ".dll";
             // Only the simple name before the first comma is used, so the version and culture in
@@ -397,7 +397,7 @@ namespace PelteTor.Modules
                 // with no timeout.
                 while (!SysCtrl.IsIdle() && SysCtrl.Status.RunState != RUNState.ST_STOPED)
                 {
-                    System.Threading.Thread.Sleep(1000);
+                    Thread.Sleep(1000);
                 }
             }
             catch (Exception ex)

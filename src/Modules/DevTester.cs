@@ -2,12 +2,10 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
-using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -157,14 +155,14 @@ namespace PelteTor.Modules
 
                 // The connect thread runs for the life of the process. Init returns about a second
                 // after starting it, whether or not its setup has finished.
-                _connectThread = new System.Threading.Thread(ThreadConnect);
+                _connectThread = new Thread(ThreadConnect);
                 _connectThread.IsBackground = true;
-                _connectThread.Priority = System.Threading.ThreadPriority.Lowest;
+                _connectThread.Priority = ThreadPriority.Lowest;
                 _connectThread.Start();
-                System.Threading.Thread.Sleep(1000);
+                Thread.Sleep(1000);
                 return true;
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
 
                 Log.Error(ex.Message + ex.InnerException?.ToString() + ex.StackTrace);
@@ -295,7 +293,7 @@ namespace PelteTor.Modules
                 Log.Info(sn + "的测试结果查询完成");
                 msg.Result = true;
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Log.Error(ex);
                 msg.Info = ex.Message;
@@ -460,23 +458,23 @@ namespace PelteTor.Modules
                         ThermCtrl.SetGPIO(27, false);
                         ThermCtrl.SetGPIO(28, false);
                         ThermCtrl.SetGPIO(29, false);
-                        ((ClientInterface)ThermCtrl).SendData("C0..00SetGPIO 3 0", 0);
-                        ((ClientInterface)ThermCtrl).SendData("C0..00SetGPIO 4 0", 0);
-                        ((ClientInterface)ThermCtrl).SendData("C0..00SetGPIO 5 0", 0);
+                        ThermCtrl.SendData("C0..00SetGPIO 3 0", 0);
+                        ThermCtrl.SendData("C0..00SetGPIO 4 0", 0);
+                        ThermCtrl.SendData("C0..00SetGPIO 5 0", 0);
                         if (status.RunState == RUNState.Error)
                         {
                             ThermCtrl.SetGPIO(27, true);
-                            ((ClientInterface)ThermCtrl).SendData("C0..00SetGPIO 3 1", 0);
+                            ThermCtrl.SendData("C0..00SetGPIO 3 1", 0);
                         }
                         else if (status.RunState == RUNState.Pause)
                         {
                             ThermCtrl.SetGPIO(28, true);
-                            ((ClientInterface)ThermCtrl).SendData("C0..00SetGPIO 4 1", 0);
+                            ThermCtrl.SendData("C0..00SetGPIO 4 1", 0);
                         }
                         else if (status.RunState == RUNState.Ready || status.RunState == RUNState.Finish)
                         {
                             ThermCtrl.SetGPIO(29, true);
-                            ((ClientInterface)ThermCtrl).SendData("C0..00SetGPIO 5 1", 0);
+                            ThermCtrl.SendData("C0..00SetGPIO 5 1", 0);
                         }
                     }
                     #endregion
@@ -499,18 +497,15 @@ namespace PelteTor.Modules
                 // the database under TSDEV1000, with value "0" and the text as comment.
                 lock (this)
                 {
+                    Log.Info(mesg);
+                    InsertTestData("TSDEV1000", "0", mesg);
+
+                    Status.MesgRun = mesg;
+                    if (MesgChanged == null)
                     {
-                        Log.Info(mesg);
-                        InsertTestData("TSDEV1000", "0", mesg);
-
-                        Status.MesgRun = mesg;
-                        if (MesgChanged == null)
-                        {
-                            return;
-                        }
-                        MesgChanged(this);
+                        return;
                     }
-
+                    MesgChanged(this);
                 }
             }
             catch (Exception ex)
@@ -661,7 +656,7 @@ namespace PelteTor.Modules
                     }
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Log.Error(ex.Message + ex.InnerException?.ToString() + ex.StackTrace);
             }
@@ -981,7 +976,7 @@ namespace PelteTor.Modules
                         {
                             File.Move(mConfig.GetRootPath() + "/Methods/Error.pm", mConfig.GetRootPath() + "/Methods/Error2.pm");
                         }
-                        catch (System.Exception ex)
+                        catch (Exception ex)
                         {
                             Log.Error(ex.Message + ex.InnerException?.ToString() + ex.StackTrace);
                         }
@@ -996,13 +991,13 @@ namespace PelteTor.Modules
                     // Otherwise the selected items of both modules run as one combined sequence.
                     if (_usrCfg.RunSeqSeparately || _status.Modules.Count == 1)
                     {
-                        _testThread = new System.Threading.Thread(ThreadRunSeparately);
+                        _testThread = new Thread(ThreadRunSeparately);
                         _testThread.IsBackground = true;
                         _testThread.Start(0);
                     }
                     else
                     {
-                        _testThread = new System.Threading.Thread(ThreadRun);
+                        _testThread = new Thread(ThreadRun);
                         _testThread.IsBackground = true;
                         _testThread.Start();
                     }
@@ -1130,10 +1125,6 @@ namespace PelteTor.Modules
                     ParamValue = value,
                     cell = "",
                 };
-                if (info == null)
-                {
-                    return;
-                }
                 item.Infos.Add(info);
             }
             catch (Exception ex)
@@ -1245,10 +1236,8 @@ namespace PelteTor.Modules
         private double GetDataFromFormula(string formula)
         {
             string pattern = "\\[.*?\\]";
-            string input = formula;
             Regex r = new Regex(pattern, RegexOptions.IgnoreCase);
-            MatchCollection mc = r.Matches(input);
-            StringBuilder sb = new StringBuilder();
+            MatchCollection mc = r.Matches(formula);
             foreach (var m in mc)
             {
                 string name = m.ToString().Trim(new char[] { '[', ']' });
@@ -1256,8 +1245,7 @@ namespace PelteTor.Modules
                 formula = formula.Replace("[" + name + "]", value);
             }
             DataTable dt = new DataTable();
-            double ret = AConvert.ToDouble(dt.Compute(formula, ""));
-            return ret;
+            return AConvert.ToDouble(dt.Compute(formula, ""));
         }
         /// <summary>
         /// Same substitution without evaluation. On error the text as substituted so far is
@@ -1268,10 +1256,8 @@ namespace PelteTor.Modules
             try
             {
                 string pattern = "\\[.*?\\]";
-                string input = str;
                 Regex r = new Regex(pattern, RegexOptions.IgnoreCase);
-                MatchCollection mc = r.Matches(input);
-                StringBuilder sb = new StringBuilder();
+                MatchCollection mc = r.Matches(str);
                 foreach (var m in mc)
                 {
                     string name = m.ToString().Trim(new char[] { '[', ']' });
@@ -1292,18 +1278,16 @@ namespace PelteTor.Modules
         private string GetDataFromName(string name)
         {
             DevTestData data = _records.Variables.Find(a => a.Name == name);
+            if (data != null)
             {
-                if (data != null)
-                {
-                    return data.Value;
-                }
-                DataStruct item = this.SysCtrl.GetData(name);
-                if (item != null)
-                {
-                    return item.Value.ToString();
-                }
-                return name;
+                return data.Value;
             }
+            DataStruct item = this.SysCtrl.GetData(name);
+            if (item != null)
+            {
+                return item.Value.ToString();
+            }
+            return name;
         }
         /// <summary>
         /// The whole record entry is stored as JSON under test code TSP510032 for the current
@@ -1614,7 +1598,6 @@ namespace PelteTor.Modules
                 _needStop = false;
                 int index = AConvert.ToInt32(obj);
                 List<DevTestModule> modules = _status.Modules;
-                ISeqService seqService = SeqInterface.GetInstance();
                 if (modules.Count <= index)
                 {
                     return;
@@ -1766,9 +1749,9 @@ namespace PelteTor.Modules
             }
             _isTesting = false;
         }
-        System.Threading.Thread _connectThread = null;
+        Thread _connectThread = null;
         RUNState _lastState = RUNState.Idle;
-        System.Threading.Thread _testThread = null;
+        Thread _testThread = null;
         private void ThreadConnect()
         {
             try
@@ -1989,7 +1972,6 @@ namespace PelteTor.Modules
                 string input = p;
                 Regex r = new Regex(pattern, RegexOptions.IgnoreCase);
                 MatchCollection mc = r.Matches(input);
-                StringBuilder sb = new StringBuilder();
                 foreach (var m in mc)
                 {
                     string name = m.ToString().Trim(new char[] { '[', ']' });
@@ -2657,7 +2639,6 @@ namespace PelteTor.Modules
             param = param.Replace("Data/", "");
             List<string> dirs = Directory.GetDirectories(mConfig.GetRootPath() + "/Data/" + param).ToList();
             dirs.Sort();
-            List<IntegResult> dirDatas = new List<IntegResult>();
             int n = dirs.Count - 3;
             for (int i = dirs.Count - 1; i >= 1 && i >= n; i--) //遍历每个文件夹
             {
@@ -2745,7 +2726,6 @@ namespace PelteTor.Modules
             string valName = strs[4];
             param = param.Replace("Data/", "");
             List<string> dirs = Directory.GetDirectories(mConfig.GetRootPath() + "/Data/" + param).ToList();
-            List<IntegResult> dirDatas = new List<IntegResult>();
             dirs.Sort();
             if (dirs.Count <= dirIndex)
             {
@@ -2820,7 +2800,6 @@ namespace PelteTor.Modules
             string valName = strs[4];
             param = param.Replace("Data/", "");
             List<string> dirs = Directory.GetDirectories(mConfig.GetRootPath() + "/Data/" + param).ToList();
-            List<IntegResult> dirDatas = new List<IntegResult>();
             dirs.Sort();
             if (dirs.Count <= dirIndex)
             {
@@ -2900,7 +2879,6 @@ namespace PelteTor.Modules
             double val = AConvert.ToDouble(GetDataFromFormula(formula));
             param = param.Replace("Data/", "");
             List<string> dirs = Directory.GetDirectories(mConfig.GetRootPath() + "/Data/" + param).ToList();
-            List<IntegResult> dirDatas = new List<IntegResult>();
             dirs.Sort();
             if (dirs.Count <= dirIndex)
             {
@@ -2980,7 +2958,6 @@ namespace PelteTor.Modules
             }
             List<string> dirs = Directory.GetDirectories(mConfig.GetRootPath() + "/Data/" + param2).ToList();
             dirs.Sort();
-            List<IntegResult> dirDatas = new List<IntegResult>();
             for (int i = 0; i < dirs.Count; i++)
             {
                 if (Path.GetExtension(dirs[i]) == ".data")
@@ -3011,7 +2988,6 @@ namespace PelteTor.Modules
             string srcDir = mConfig.GetRootPath() + "/Data/" + ParseSNFromParam(param);
             List<string> dirs = Directory.GetDirectories(srcDir).ToList();
             dirs.Sort();
-            List<IntegResult> dirDatas = new List<IntegResult>();
             int n = dirs.Count - numSample;
             if (dirs.Count == 0)
             {
@@ -3060,7 +3036,6 @@ namespace PelteTor.Modules
             string srcDir = mConfig.GetRootPath() + "/Data/" + ParseSNFromParam(param);
             List<string> dirs = Directory.GetDirectories(srcDir).ToList();
             dirs.Sort();
-            List<IntegResult> dirDatas = new List<IntegResult>();
             int n = dirs.Count - numSample;
             if (dirs.Count == 0)
             {
@@ -3109,7 +3084,6 @@ namespace PelteTor.Modules
             string srcDir = mConfig.GetRootPath() + "/Data/" + ParseSNFromParam(param);
             List<string> dirs = Directory.GetDirectories(srcDir).ToList();
             dirs.Sort();
-            List<IntegResult> dirDatas = new List<IntegResult>();
             int n = dirs.Count - numSample;
             if (dirs.Count == 0)
             {
@@ -3157,7 +3131,6 @@ namespace PelteTor.Modules
             param = param.Replace("Data/", "");
             List<string> dirs = Directory.GetDirectories(mConfig.GetRootPath() + "/Data/" + param).ToList();
             dirs.Sort();
-            List<IntegResult> dirDatas = new List<IntegResult>();
             int n = dirs.Count - numSample;
             List<double> vals = new List<double>();
             for (int i = dirs.Count - 1; i >= 1 && i >= n; i--) //遍历每个文件夹
@@ -3230,7 +3203,6 @@ namespace PelteTor.Modules
             param = param.Replace("Data/", "");
             List<string> dirs = Directory.GetDirectories(mConfig.GetRootPath() + "/Data/" + param).ToList();
             dirs.Sort();
-            List<IntegResult> dirDatas = new List<IntegResult>();
             int n = dirs.Count - numSample;
             List<double> vals = new List<double>();
             for (int i = dirs.Count - 1; i >= 1 && i >= n; i--) //遍历每个文件夹
@@ -3563,8 +3535,7 @@ namespace PelteTor.Modules
                 int baudRate = 9600;
                 Parity parity = Parity.None;
                 int dataBits = 8;
-                StopBits stopBits = 
-                StopBits.One;
+                StopBits stopBits = StopBits.One;
                 if (!string.IsNullOrWhiteSpace(param2))
                 {
                     string[] paramStrs = param2.Split(',');
@@ -3655,7 +3626,7 @@ namespace PelteTor.Modules
                     });
                     // A later read on the same port replaces the earlier one.
                     serialReads[param] = task;
-                    Log.Info($"添加接收数据到任务中");
+                    Log.Info("添加接收数据到任务中");
                     return true;
                 }
                 else
@@ -3715,13 +3686,13 @@ namespace PelteTor.Modules
                     if (wait++ > 9) return false;
                 }
 
-                for (int i = 0; i < 7; i++)
+                for (int i = 0; i < pairedPins.Length; i++)
                 {
                     Console.WriteLine(i);
-                    _thermCtrl.SetGPIO((i + 1) + 26, true);
+                    _thermCtrl.SetGPIO(i + 27, true);
                     _thermCtrl.SetGPIO(pairedPins[i], true);
                     Thread.Sleep(200);
-                    _thermCtrl.SetGPIO((i + 1) + 26, false);
+                    _thermCtrl.SetGPIO(i + 27, false);
                     _thermCtrl.SetGPIO(pairedPins[i], false);
                     Thread.Sleep(200);
                 }                
