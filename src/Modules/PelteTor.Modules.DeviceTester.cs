@@ -1,15 +1,8 @@
 using System;
-using System.Xml;
 using System.Collections.Generic;
-using System.IO.Ports;
+using System.Xml.Serialization;
 
-using Newtonsoft.Json;
-
-using PelteTor;
 using PelteTor.DataDef;
-using PelteTor.Service;
-using PelteTor.Logger;
-using PelteTor.Common;
 
 namespace PelteTor.Modules
 {
@@ -31,10 +24,10 @@ namespace PelteTor.Modules
         /// unlike the two-argument one.
         /// </summary>
         public DevTestData() { }
-        public DevTestData(string n, string v)
+        public DevTestData(string name, string value)
         {
-            Name = n;
-            Value = v;
+            Name = name;
+            Value = value;
             // TestDate is stamped with local time as text at construction, not when the value is
             // measured.
             TestDate = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
@@ -49,48 +42,48 @@ namespace PelteTor.Modules
     #region DevTester, Port, TestSeq
     public class DevTestItem
     {
-        [System.Xml.Serialization.XmlAttribute("TestName")]
+        [XmlAttribute("TestName")]
         public string TestName { get; set; } = "";
 
-        [System.Xml.Serialization.XmlAttribute("NeedRun")]
+        [XmlAttribute("NeedRun")]
         public bool NeedRun { get; set; } = true;
 
         /// <summary>
         /// New items default to the "TestIgn" sequence name until the file gives another.
         /// </summary>
-        [System.Xml.Serialization.XmlAttribute("SeqName")]
+        [XmlAttribute("SeqName")]
         public string SeqName { get; set; } = "TestIgn";
 
         /// <summary>
         /// RunNum defaults to 1, meaning one run per item unless the file sets otherwise.
         /// </summary>
-        [System.Xml.Serialization.XmlAttribute("RunNum")]
+        [XmlAttribute("RunNum")]
         public int RunNum { get; set; } = 1;
 
-        [System.Xml.Serialization.XmlAttribute("RunStatus")]
+        [XmlAttribute("RunStatus")]
         public DevTestRunID RunStatus { get; set; }
 
-        [System.Xml.Serialization.XmlAttribute("RunResult")]
+        [XmlAttribute("RunResult")]
         public DevTestState RunResult { get; set; }
 
-        [System.Xml.Serialization.XmlAttribute("Comment")]
+        [XmlAttribute("Comment")]
         public string Comment { get; set; } = "";
 
-        [System.Xml.Serialization.XmlAttribute("ShowError")]
+        [XmlAttribute("ShowError")]
         public bool ShowError { get; set; } = true;
 
-        [System.Xml.Serialization.XmlAttribute("AllowIgnoreError")]
+        [XmlAttribute("AllowIgnoreError")]
         public bool AllowIgnoreError { get; set; } = true;
 
-        [System.Xml.Serialization.XmlAttribute("TestValue")]
+        [XmlAttribute("TestValue")]
         public string TestValue { get; set; } = "";
     }
     public class DevTestParam
     {
-        [System.Xml.Serialization.XmlAttribute("Name")]
+        [XmlAttribute("Name")]
         public string Name { get; set; } = "";
 
-        [System.Xml.Serialization.XmlAttribute("TestCode")]
+        [XmlAttribute("TestCode")]
         public string TestCode { get; set; } = "";
     }     
     public class DevTestModule
@@ -99,11 +92,11 @@ namespace PelteTor.Modules
         /// Module is runtime only and is left out of XML, so after loading it is null until set
         /// again.
         /// </summary>
-        [System.Xml.Serialization.XmlIgnore]
+        [XmlIgnore]
         public IModule Module { get; set; }  //runtime module pointer
 
         private string _sn = "";
-        [System.Xml.Serialization.XmlAttribute("SN")]
+        [XmlAttribute("SN")]
         public string SN
         {
             // SN falls through to the live module's SN whenever Module is set, so a value assigned
@@ -116,23 +109,23 @@ namespace PelteTor.Modules
             set { _sn = value; }
         }
 
-        [System.Xml.Serialization.XmlAttribute("PN")]
+        [XmlAttribute("PN")]
         public string PN { get; set; } = "";
 
         /// <summary>
         /// Name, Available and PrintFile are public fields, not properties; XmlSerializer still
         /// writes them as attributes.
         /// </summary>
-        [System.Xml.Serialization.XmlAttribute("Name")]
+        [XmlAttribute("Name")]
         public string Name = "";
 
-        [System.Xml.Serialization.XmlAttribute("Available")]
+        [XmlAttribute("Available")]
         public bool Available = true;
 
-        [System.Xml.Serialization.XmlAttribute("ShowSetting")]
+        [XmlAttribute("ShowSetting")]
         public bool ShowSetting { get; set; }
 
-        [System.Xml.Serialization.XmlAttribute("PrintFile")]
+        [XmlAttribute("PrintFile")]
         public string PrintFile = "";
 
         /// <summary>

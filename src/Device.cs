@@ -1,7 +1,0 @@
-using System.Xml.Serialization;
-using PelteTor.Common;
-using PelteTor.DataDef;
-
-namespace PelteTor
-{
-}
