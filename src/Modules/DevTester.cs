@@ -1147,8 +1147,8 @@ namespace PelteTor.Modules
                 string path = mConfig.GetRootPath() + "/Plugins/PluginDeviceTester/Methods/Error.pm";
                 if (File.Exists(path))
                 {
-                    MtdValues mn = MtdInterface.GetInstance().Load(path, false);
-                    MtdValues mval = MtdInterface.GetInstance().GetMtdMoment(mn, 0);
+                    MtdValues mtds = MtdInterface.GetInstance().Load(path, false);
+                    MtdValues mval = MtdInterface.GetInstance().GetMtdMoment(mtds, 0);
                     SysCtrl.ToMtdState(ref mval);
                 }
                 return true;
@@ -1337,22 +1337,22 @@ namespace PelteTor.Modules
                 ret.Params[recIndex].Value = value;
                 string dateValue = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                 string[] sContexts = ret.Context.Split(';');
-                List<string> ss = new List<string>();
+                List<string> slots = new List<string>();
                 for (int i = 0; i < sContexts.Length; i++)
                 {
-                    ss.Add(sContexts[i]);
+                    slots.Add(sContexts[i]);
                 }
-                while (ss.Count < recIndex + 2)
+                while (slots.Count < recIndex + 2)
                 {
-                    ss.Add(" ");
+                    slots.Add(" ");
                 }
-                ss[recIndex + 1] = varName;
-                ss[0] = dateValue;
+                slots[recIndex + 1] = varName;
+                slots[0] = dateValue;
                 string context = "";
-                for (int i = 0; i < ss.Count; i++)
+                for (int i = 0; i < slots.Count; i++)
                 {
-                    context += ss[i];
-                    if (i < ss.Count - 1)
+                    context += slots[i];
+                    if (i < slots.Count - 1)
                     {
                         context += ";";
                     }
