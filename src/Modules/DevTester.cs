@@ -1025,7 +1025,8 @@ namespace PelteTor.Modules
             RespMsg msg = new RespMsg();
             try
             {
-                // The flag takes effect in ThreadRunSeparately once the current item's wait returns.
+                // The flag takes effect in ThreadRunSeparately once the current item's wait
+                // returns.
                 this.SysCtrl.Stop();
                 _needStop = true;
                 msg.Result = true;
@@ -1681,8 +1682,8 @@ namespace PelteTor.Modules
             try
             {
                 // Unlike ThreadRunSeparately, missing sequences are logged and skipped, and the
-                // thread does not wait for the run. _isTesting clears about two seconds after Start,
-                // and the state handler also clears it on Stop, Error or Idle.
+                // thread does not wait for the run. _isTesting clears about two seconds after
+                // Start, and the state handler also clears it on Stop, Error or Idle.
                 _needStop = false;
                 List<DevTestModule> modules = _status.Modules;
                 ISeqService seqService = SeqInterface.GetInstance();
