@@ -1,5 +1,6 @@
 // Stand-in for the workstation's system controller (PelteTor.Modules.SysCtrl): holds the modules,
-// runs the current sequence's methods step by step on a background thread and reports run states.
+// runs the current sequence's methods step by step on a background thread and reports its status
+// once a second and on each change of run state.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -31,11 +32,17 @@ namespace PelteTor.Modules
         private readonly SysCtrlUsrCfg _usrCfg = new SysCtrlUsrCfg();
         private Thread _runThread;
         private volatile bool _needStop;
+        private readonly object _reportLock = new object();
+        private readonly Timer _reportTimer;
 
         public List<IModule> Modules { get; } = new List<IModule>();
         public SysCtrlStatus Status { get; } = new SysCtrlStatus();
         public event SysStateChangedFunc SysStateChanged;
 
+        public SysCtrl()
+        {
+            _reportTimer = new Timer(a => Report(), null, 1000, 1000);
+        }
         public bool IsIdle()
         {
             return Status.RunState == RUNState.Idle || Status.RunState == RUNState.Stop;
@@ -98,13 +105,26 @@ namespace PelteTor.Modules
         }
         private void SetState(RUNState state)
         {
-            if (Status.RunState == state)
+            lock (_reportLock)
             {
-                return;
+                if (Status.RunState == state)
+                {
+                    return;
+                }
+                Status.RunState = state;
+                Log.Info("系统状态:" + state);
+                Report();
             }
-            Status.RunState = state;
-            Log.Info("系统状态:" + state);
-            SysStateChanged?.Invoke(Status, _usrCfg);
+        }
+        //------------------------------------------------
+        // 上报状态: 定时器与状态变化一次只报一个
+        //------------------------------------------------
+        private void Report()
+        {
+            lock (_reportLock)
+            {
+                SysStateChanged?.Invoke(Status, _usrCfg);
+            }
         }
         //------------------------------------------------
         // 把一个步骤交给持有该方法项的第一个模块

@@ -226,6 +226,26 @@ namespace PluginDeviceTester.Tests
         }
 
         [Fact]
+        public void FailedStep_WritesResultRowThenItsRunStepRow()
+        {
+            WithSeparateItems(module =>
+            {
+                string rows = "SELECT COUNT(*) FROM testdata WHERE id > @id AND ModuleSN = 'P5100-0001' AND TestCodeID = 1 AND Comments LIKE @c";
+                object last = Sql("testdb", "SELECT COALESCE(MAX(id), 0) FROM testdata");
+                _f.Tester.SetSeqState("上传失败", DevTestState.UnTested);
+                Assert.True(_f.Tester.Start().Result);
+                WaitTest(() => _f.Tester.GetSeqState("上传失败") != DevTestState.UnTested, false);
+                // Read before the Error is stopped, as the stop is a change of its own.
+                object result = Sql("testdb", rows, ("@id", last), ("@c", "%[结果]Error;  [序列]上传失败;%"));
+                object runStep = Sql("testdb", rows, ("@id", last), ("@c", "% [运行信息][文件上传]:%"));
+                _f.Wait();
+                Assert.Equal(DevTestState.Fail, _f.Tester.GetSeqState("上传失败"));
+                Assert.Equal(1L, Convert.ToInt64(result));
+                Assert.Equal(1L, Convert.ToInt64(runStep));
+            }, ("上传失败", PluginFixture.Step(0, "[文件上传]", "Data/nofile.txt", "/up")));
+        }
+
+        [Fact]
         public void Print_PutsOneTaskWithFields()
         {
             DevTestModule m = _f.Tester.Status.Modules[0];
